@@ -54,3 +54,35 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>A HaLow device file (the module stand-in's state) and .bin images in a temp folder.</summary>
+    public sealed class HaLowDevice : IDisposable
+    {
+        public readonly TempFolder Folder = new TempFolder();
+        public string DeviceFile => Folder.File("halow.txt");
+
+        public HaLowDevice(string firmwareVersion, string otp1)
+        {
+            File.WriteAllText(DeviceFile, $"FirmwareVersion={firmwareVersion}\nMAC=02:00:00:12:34:56\nOTP1={otp1}\n");
+            Environment.SetEnvironmentVariable("HALOW_DEVICE", DeviceFile);
+        }
+
+        /// <summary>A .bin: the header's JSON, NUL padding to 2048 bytes, then the image.</summary>
+        public string Image(string name, string headerJson, int size = 4096)
+        {
+            var bytes = new byte[size];
+            var json = System.Text.Encoding.UTF8.GetBytes(headerJson);
+            Array.Copy(json, bytes, Math.Min(json.Length, size));
+            File.WriteAllBytes(Folder.File(name), bytes);
+            return Folder.File(name);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("HALOW_DEVICE", null);
+            Folder.Dispose();
+        }
+    }
+}

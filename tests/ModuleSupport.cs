@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+
+namespace Tests
+{
+    public static class Wait
+    {
+        public static bool Until(Func<bool> condition, int timeoutMs = 15000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+    }
+
+    /// <summary>The Module Manager stand-in's bay folder, with one module bay.</summary>
+    public sealed class BayFolder : IDisposable
+    {
+        public readonly TempFolder Folder = new TempFolder();
+        public readonly uint Bay;
+
+        /// <summary>The programs' %ProgramData% for this test run (logging is set up once a process), removed at its end.</summary>
+        public static readonly string ProgramData = Path.Combine(Path.GetTempPath(), "ProgramData" + Guid.NewGuid().ToString("N"));
+
+        static BayFolder()
+        {
+            Environment.SetEnvironmentVariable("ProgramData", ProgramData);
+            EventHandler remove = (s, e) => { log4net.LogManager.Shutdown(); try { Directory.Delete(ProgramData, true); } catch (IOException) { } };
+            AppDomain.CurrentDomain.DomainUnload += remove;
+            AppDomain.CurrentDomain.ProcessExit += remove;
+        }
+
+        public BayFolder(uint bay, string vid, string pid, string serial, string model, int token = 4660)
+        {
+            Bay = bay;
+            Environment.SetEnvironmentVariable("EMPOWER_BAYS", Folder.Path);
+            System.IO.File.WriteAllText(File("txt"), $"Token={token}\nVID={vid}\nPID={pid}\nSerialNumber={serial}\nModel={model}\n");
+        }
+
+        public string File(string extension) => Folder.File($"bay{Bay}.{extension}");
+
+        public Dictionary<string, string> Read(string extension)
+        {
+            try
+            {
+                return System.IO.File.ReadAllLines(File(extension)).Where(l => l.Contains("="))
+                    .ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1));
+            }
+            catch (IOException)
+            {
+                return new Dictionary<string, string>();
+            }
+        }
+
+        public string Value(string extension, string name) => Read(extension).TryGetValue(name, out var v) ? v : null;
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("EMPOWER_BAYS", null);
+            Folder.Dispose();
+        }
+    }
+
+    /// <summary>The radio stand-in behind a socat pty.</summary>
+    public sealed class Radio : IDisposable
+    {
+        private readonly Process _socat;
+        public readonly string Port;
+        public readonly string StateFile;
+
+        public Radio(string folder, string state)
+        {
+            Port = Path.Combine(folder, "radio");
+            StateFile = Path.Combine(folder, "radio.txt");
+            File.WriteAllText(StateFile, state);
+            string sim = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RadioSim.exe");
+            _socat = Process.Start(new ProcessStartInfo("socat", $"PTY,link={Port},raw,echo=0 \"EXEC:mono {sim} {StateFile}\"") { UseShellExecute = false });
+            Wait.Until(() => File.Exists(Port), 5000);
+        }
+
+        public void Dispose()
+        {
+            _socat.Kill();
+            _socat.WaitForExit();
+        }
+    }
+
+    /// <summary>A registry key the test creates under HKLM, removed with all below it afterwards.</summary>
+    public sealed class MachineKey : IDisposable
+    {
+        private readonly string _remove;
+        public readonly string Path;
+
+        public MachineKey(string path, string remove = null)
+        {
+            Path = path;
+            _remove = remove ?? path;
+            Registry.LocalMachine.CreateSubKey(path).Close();
+        }
+
+        public void Set(string name, object value, RegistryValueKind kind = RegistryValueKind.String)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(Path, true))
+                key.SetValue(name, value, kind);
+        }
+
+        public object Get(string name)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(Path))
+                return key?.GetValue(name);
+        }
+
+        public void Dispose() => Registry.LocalMachine.DeleteSubKeyTree(_remove, false);
+    }
+
+    /// <summary>An agent program's Main running on its own thread, as the Module Manager starts it.</summary>
+    public sealed class AgentRun
+    {
+        private readonly Thread _thread;
+
+        public AgentRun(string assembly, string type, params string[] args)
+        {
+            SerialEvents.SerialPortEvents.Enable();
+            _thread = new Thread(() => Programs.RunMain(assembly, type, args)) { IsBackground = true };
+            _thread.Start();
+        }
+
+        public bool Ended(int timeoutMs = 10000) => _thread.Join(timeoutMs);
+    }
+}

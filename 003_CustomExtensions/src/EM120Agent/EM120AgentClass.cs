@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 using RegistryUtils;
 using Brimeto.Empower.Agent;
-using Brimeto.Empower.Common.ModuleStatus;
+using static Brimeto.Empower.Common.ModuleStatus;
 
 namespace EM120Agent
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -136,5 +137,81 @@ namespace Tests
         }
 
         public bool Ended(int timeoutMs = 10000) => _thread.Join(timeoutMs);
+    }
+}
+
+namespace Tests
+{
+    /// <summary>What HubHost prints, line by line, for the test to wait on.</summary>
+    public sealed class Printed : TextWriter
+    {
+        private readonly List<string> _lines = new List<string>();
+        private readonly StringBuilder _line = new StringBuilder();
+
+        public override Encoding Encoding => Encoding.UTF8;
+
+        public override void Write(char value)
+        {
+            lock (_lines)
+            {
+                if (value == '\n')
+                {
+                    _lines.Add(_line.ToString().TrimEnd('\r'));
+                    _line.Clear();
+                }
+                else
+                {
+                    _line.Append(value);
+                }
+            }
+        }
+
+        public string[] Lines
+        {
+            get { lock (_lines) return _lines.ToArray(); }
+        }
+
+        public int Count(string start) => Lines.Count(l => l.StartsWith(start));
+
+        public string WaitFor(string start, int timeoutMs = 15000)
+        {
+            string found = null;
+            Wait.Until(() => (found = Lines.FirstOrDefault(l => l.StartsWith(start))) != null, timeoutMs);
+            return found;
+        }
+    }
+
+    /// <summary>A content provider as HubHost creates it for a bay, destroyed at the end.</summary>
+    public sealed class HubRun : IDisposable
+    {
+        public readonly Printed Printed = new Printed();
+        public readonly HubHost.Hub Hub;
+
+        public HubRun(string assembly, string type, uint bay)
+        {
+            Hub = new HubHost.Hub(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, assembly + ".dll"), type, Printed);
+            Hub.Provider.OnCreate(bay);
+        }
+
+        public void Dispose() => Hub.Command("destroy");
+    }
+
+    /// <summary>Removes a folder the programs create outside the test's own folders, unless it was there before.</summary>
+    public sealed class MachineFolder : IDisposable
+    {
+        private readonly string _path;
+        private readonly bool _existed;
+
+        public MachineFolder(string path)
+        {
+            _path = path;
+            _existed = Directory.Exists(path);
+        }
+
+        public void Dispose()
+        {
+            if (!_existed && Directory.Exists(_path))
+                Directory.Delete(_path, true);
+        }
     }
 }

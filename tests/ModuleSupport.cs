@@ -91,7 +91,8 @@ namespace Tests
 
         public void Dispose()
         {
-            _socat.Kill();
+            if (!_socat.HasExited)
+                _socat.Kill();
             _socat.WaitForExit();
         }
     }

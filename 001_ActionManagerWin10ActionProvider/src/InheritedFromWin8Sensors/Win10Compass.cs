@@ -5,6 +5,7 @@ using ISHAutomation.CommonResources;
 using SensorViewer.Common.Enums;
 using SensorViewer.Common.PropertiesViewModels;
 using WinRTActionProvider;
+using WinRTActionProvider.Abstract;
 using WinRTActionProvider.Sensors;
 using Windows.Devices.Sensors;
 using Windows.Graphics.Display;

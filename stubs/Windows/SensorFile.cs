@@ -82,7 +82,7 @@ namespace Windows.Devices.Sensors
         internal Graphics.Display.DisplayOrientations ReadingTransform;
         internal DateTimeOffset Now => DateTimeOffset.Now;
 
-        /// <summary>While subscribed, raises the reading event every report interval.</summary>
+        /// <summary>While subscribed, raises the reading event every report interval (100 ms for a sensor without one).</summary>
         internal void Watch(bool subscribed, Action raise)
         {
             lock (this)
@@ -90,7 +90,7 @@ namespace Windows.Devices.Sensors
                 _raise = raise;
                 if (subscribed && _timer == null)
                 {
-                    int interval = (int)Math.Max(ReportInterval, 1);
+                    int interval = ReportInterval > 0 ? (int)ReportInterval : 100;
                     _timer = new Timer(_ => _raise?.Invoke(), null, interval, interval);
                 }
                 else if (!subscribed && _timer != null)

@@ -118,12 +118,13 @@ namespace Tests
         }
 
         [Fact]
-        public void J18_InstallFailsForAMissingFileOrAVersionItCannotVerify()
+        public void J18_WithoutAFirmwareFolderNothingIsOfferedAndInstallFails_AsForAVersionItCannotVerify()
         {
             using (new Setup(Properties("1.2.3.4")))
             using (var hub = new HubRun("EM130ContentProvider", Type, 4))
             {
                 hub.Printed.WaitFor("CustomDataChanged");
+                Assert.Equal(0, hub.Printed.Count("NewModuleFirmwareAvailable"));
                 hub.Hub.Command("install 1.2.4.0");
                 Assert.NotNull(hub.Printed.WaitFor("ModuleFirmwareInstallFailed"));
                 Assert.Equal(0, hub.Printed.Count("ModuleFirmwareInstallStarted"));

@@ -41,7 +41,7 @@ namespace Tests
         {
             using (var bays = new BayFolder(2, "099E", "070B", "BAW0009", "EM940"))
             using (var radio = new Radio(bays.Folder.Path, "Radio=Mikimoto\nVersion=V1.4.2\nModel=MICMSD900\n"))
-            using (var port = new MachineKey(PortKey("BAW0009", "A") + @"\0000\Device Parameters", PortKey("BAW0009", "A")))
+            using (var port = new MachineKey(PortKey("BAW0009", "A") + @"\0000\Device Parameters"))
             using (var indications = new MachineKey(Indications))
             {
                 port.Set("PortName", radio.Port);
@@ -103,7 +103,7 @@ namespace Tests
                 Assert.False(agent.ExtractVersionString("v3.1"));
 
                 Assert.Equal("", agent.ConstructRegKeyPath("099E", "070B", "BAW0012", "A", "&1"));
-                using (new MachineKey(PortKey("BAW0012", "&1") + @"\0000\Device Parameters", PortKey("BAW0012", "&1")))
+                using (new MachineKey(PortKey("BAW0012", "&1") + @"\0000\Device Parameters"))
                     Assert.Equal(PortKey("BAW0012", "&1") + @"\0000\Device Parameters",
                         agent.ConstructRegKeyPath("099E", "070B", "BAW0012", "A", "&1"));
             }

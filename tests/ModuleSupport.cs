@@ -97,16 +97,22 @@ namespace Tests
         }
     }
 
-    /// <summary>A registry key the test creates under HKLM, removed with all below it afterwards.</summary>
+    /// <summary>A registry key the test creates under HKLM; the first of its keys that did not exist is removed afterwards.</summary>
     public sealed class MachineKey : IDisposable
     {
         private readonly string _remove;
         public readonly string Path;
 
-        public MachineKey(string path, string remove = null)
+        public MachineKey(string path)
         {
             Path = path;
-            _remove = remove ?? path;
+            string[] parts = path.TrimEnd('\\').Split('\\');
+            for (int i = 1; i <= parts.Length && _remove == null; i++)
+            {
+                string part = string.Join("\\", parts.Take(i));
+                using (var key = Registry.LocalMachine.OpenSubKey(part))
+                    _remove = key == null ? part : null;
+            }
             Registry.LocalMachine.CreateSubKey(path).Close();
         }
 
@@ -122,7 +128,11 @@ namespace Tests
                 return key?.GetValue(name);
         }
 
-        public void Dispose() => Registry.LocalMachine.DeleteSubKeyTree(_remove, false);
+        public void Dispose()
+        {
+            if (_remove != null)
+                Registry.LocalMachine.DeleteSubKeyTree(_remove, false);
+        }
     }
 
     /// <summary>An agent program's Main running on its own thread, as the Module Manager starts it.</summary>

@@ -22,6 +22,10 @@ namespace WinRTActionProvider.Sensors
                 SystemTimeStamp = SensorViewerCommonUtils.GetHighPrecisionLocalTime()
             };
 
+        /// <summary>The default sensor, looked up on the thread pool; a missing one fails the initialization.</summary>
+        internal static async Task<T> Open<T>(Func<T> getDefault, string error) where T : class =>
+            await Task.Run(getDefault).ConfigureAwait(false) ?? throw new WinRTApiException(WinRTFailureReason.SensorMissingFromSystem, error);
+
         internal static T Reading<T>(WinRTSensor sensor, T reading) where T : class =>
             reading ?? throw new WinRTApiException(WinRTFailureReason.GetReadingNullError, $"Sensor {sensor.SensorType} gave no reading.");
     }
@@ -98,9 +102,7 @@ namespace WinRTActionProvider.Sensors
         public override async Task InitDefault(uint timeout, NewSensorDataReceived newSensorDataHandler)
         {
             _dataReceived = newSensorDataHandler;
-            _sensor = await Task.Run(() => Compass.GetDefault()).ConfigureAwait(false);
-            if (_sensor == null)
-                throw new WinRTApiException(WinRTFailureReason.SensorMissingFromSystem, SensorInitFailedError());
+            _sensor = await Records.Open(() => Compass.GetDefault(), SensorInitFailedError()).ConfigureAwait(false);
         }
 
         protected abstract SensorRecord GetSensorRecord(CompassReading reading);
@@ -138,9 +140,7 @@ namespace WinRTActionProvider.Sensors
         public override async Task InitDefault(uint timeout, NewSensorDataReceived newSensorDataHandler)
         {
             _dataReceived = newSensorDataHandler;
-            _sensor = await Task.Run(() => Gyrometer.GetDefault()).ConfigureAwait(false);
-            if (_sensor == null)
-                throw new WinRTApiException(WinRTFailureReason.SensorMissingFromSystem, SensorInitFailedError());
+            _sensor = await Records.Open(() => Gyrometer.GetDefault(), SensorInitFailedError()).ConfigureAwait(false);
         }
 
         protected override SensorRecord Poll(uint timeout) => Record(Records.Reading(this, _sensor.GetCurrentReading()));
@@ -176,9 +176,7 @@ namespace WinRTActionProvider.Sensors
         public override async Task InitDefault(uint timeout, NewSensorDataReceived newSensorDataHandler)
         {
             _dataReceived = newSensorDataHandler;
-            _sensor = await Task.Run(() => Inclinometer.GetDefault()).ConfigureAwait(false);
-            if (_sensor == null)
-                throw new WinRTApiException(WinRTFailureReason.SensorMissingFromSystem, SensorInitFailedError());
+            _sensor = await Records.Open(() => Inclinometer.GetDefault(), SensorInitFailedError()).ConfigureAwait(false);
         }
 
         protected abstract SensorRecord GetSensorRecord(InclinometerReading reading);
@@ -216,9 +214,7 @@ namespace WinRTActionProvider.Sensors
         public override async Task InitDefault(uint timeout, NewSensorDataReceived newSensorDataHandler)
         {
             _dataReceived = newSensorDataHandler;
-            _sensor = await Task.Run(() => LightSensor.GetDefault()).ConfigureAwait(false);
-            if (_sensor == null)
-                throw new WinRTApiException(WinRTFailureReason.SensorMissingFromSystem, SensorInitFailedError());
+            _sensor = await Records.Open(() => LightSensor.GetDefault(), SensorInitFailedError()).ConfigureAwait(false);
         }
 
         protected override SensorRecord Poll(uint timeout) => Record(Records.Reading(this, _sensor.GetCurrentReading()));

@@ -79,7 +79,7 @@ namespace Tests
             {
                 hub.Printed.WaitFor("NewModuleFirmwareAvailable");
                 setup.WriteProperties(extra: "Class=Radio\n");
-                Thread(1500);
+                System.Threading.Thread.Sleep(1500);
                 Assert.Equal(1, hub.Printed.Count("CustomDataChanged"));
 
                 setup.WriteProperties("/dev/ttyUSB3");
@@ -135,8 +135,6 @@ namespace Tests
                 Assert.Equal(1, hub.Printed.Count("NotifyUser Info Unable to cancel Firmware Upgrade"));
             }
         }
-
-        private static void Thread(int ms) => System.Threading.Thread.Sleep(ms);
 
         private static object Call(string method, params object[] args) =>
             typeof(EM940ContentProvider).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)

@@ -37,7 +37,6 @@ namespace SrlDotNet
     {
         private const int ChunkSize = 64;
 
-        private readonly byte _bay;
         private readonly string _portName;
         private SerialPort _port;
         private SrlDefines.RadioModelMikimoto _model;
@@ -50,7 +49,6 @@ namespace SrlDotNet
 
         public SrlManager(byte bay, string port)
         {
-            _bay = bay;
             _portName = port;
         }
 

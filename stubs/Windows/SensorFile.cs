@@ -80,7 +80,6 @@ namespace Windows.Devices.Sensors
         internal uint MaxBatchSize;
         internal uint ReportLatency;
         internal Graphics.Display.DisplayOrientations ReadingTransform;
-        internal DateTimeOffset Now => DateTimeOffset.Now;
 
         /// <summary>While subscribed, raises the reading event every report interval (100 ms for a sensor without one).</summary>
         internal void Watch(bool subscribed, Action raise)

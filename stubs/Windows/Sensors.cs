@@ -40,7 +40,7 @@ namespace Windows.Devices.Sensors
     {
         internal SensorReading(SensorCore core)
         {
-            Timestamp = core.Now;
+            Timestamp = DateTimeOffset.Now;
         }
 
         public DateTimeOffset Timestamp { get; }
@@ -331,7 +331,7 @@ namespace Windows.Devices.Sensors
         /// <summary>Raised with the current orientation every MinimumReportInterval while subscribed.</summary>
         public event TypedEventHandler<SimpleOrientationSensor, SimpleOrientationSensorOrientationChangedEventArgs> OrientationChanged
         {
-            add => _orientationChanged.Change(_core, value, true, this, () => new SimpleOrientationSensorOrientationChangedEventArgs(GetCurrentOrientation(), _core.Now));
+            add => _orientationChanged.Change(_core, value, true, this, () => new SimpleOrientationSensorOrientationChangedEventArgs(GetCurrentOrientation(), DateTimeOffset.Now));
             remove => _orientationChanged.Change(_core, value, false, this, null);
         }
     }

@@ -145,10 +145,19 @@ namespace Tests
         [Fact]
         public void J19_ShortcutToTheTestToolOnlyWhenItIsInstalled()
         {
-            using (new Setup(Properties("1.2.3.4")))
+            using (var setup = new Setup(Properties("1.2.3.4")))
             {
                 using (var hub = new HubRun("EM130ContentProvider", Type, 4))
                     Assert.Empty(hub.Hub.Provider.DefaultShortcuts);
+
+                string registered = setup.Device.Folder.File("VortexHaLowTest.exe");
+                File.WriteAllText(registered, "");
+                using (var appPath = new MachineKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\VortexHaLowTest.exe"))
+                {
+                    appPath.Set("", registered);
+                    using (var hub = new HubRun("EM130ContentProvider", Type, 4))
+                        Assert.Equal(registered, Assert.Single(hub.Hub.Provider.DefaultShortcuts).Path);
+                }
 
                 Directory.CreateDirectory(Path.Combine("Brimeto", "Vortex HaLow Test"));
                 File.WriteAllText(Path.Combine("Brimeto", "Vortex HaLow Test", "VortexHaLowTest.exe"), "");

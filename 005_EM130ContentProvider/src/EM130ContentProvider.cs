@@ -494,7 +494,7 @@ namespace EM130ContentProvider
 
                 // A missing key leaves RegKey null. The exception that follows is caught below,
                 // and the backup path is used.
-                if (RegKey.GetValueKind(null) == Microsoft.Win32.RegistryValueKind.String)
+                if (RegKey.GetValueKind(string.Empty) == Microsoft.Win32.RegistryValueKind.String)
                 {
                     RetVal = RegKey.GetValue(null).ToString();
                     RetVal = RetVal.Trim('"');  // if there are no quotes, trim has no effect per MSDN

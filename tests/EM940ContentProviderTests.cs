@@ -108,6 +108,16 @@ namespace Tests
                 Assert.Equal(0, setup.Indications.Get("SetVbusInSuspend_5"));
                 Assert.Equal("True", setup.Bays.Value("records", "NotifyUserEnable"));
             }
+            using (var setup = new Setup("V1.2.0", boot: true, serial: "BAY0042"))
+            using (var hub = new HubRun("BrimetoEmpowerEM940", Type, 5))
+            {
+                Assert.Equal("NewModuleFirmwareAvailable V1.3.2", hub.Printed.WaitFor("NewModuleFirmwareAvailable"));
+                hub.Hub.Command("install V1.3.2");
+                Assert.NotNull(hub.Printed.WaitFor("ModuleFirmwareInstallCompleted"));
+                Assert.Contains("Version=V1.3.2", File.ReadAllText(setup.Radio.StateFile));
+                Assert.Equal("V1.3.2", setup.Indications.Get("UpdatedFirmwareVersion_5"));
+                Assert.Equal(0, setup.Indications.Get("SetVbusInSuspend_5"));
+            }
             using (var setup = new Setup("V1.4.2"))
             using (var hub = new HubRun("BrimetoEmpowerEM940", Type, 5))
             {

@@ -61,11 +61,13 @@ class Program
             minus = c == '-' ? minus + 1 : 0;
             if (plus == 3)
             {
+                plus = 0;
                 commandMode = true;
                 Reply(Boot ? "BOOT\r\n" : "OK\r\n");
             }
             else if (minus == 3)
             {
+                minus = 0;
                 commandMode = false;
             }
             else if (c == '\r' || c == '\n')

@@ -152,7 +152,7 @@ namespace SrlDotNet
             _port.DiscardInBuffer();
             _port.Write(command);
             Thread.Sleep(waitMs);
-            return _port.ReadExisting();
+            return Waiting();
         }
 
         /// <summary>What the radio sends until one of the answers arrives or the time is up.</summary>
@@ -161,7 +161,7 @@ namespace SrlDotNet
             string text = "";
             for (int waited = 0; waited < timeoutMs; waited += 20)
             {
-                text += _port.ReadExisting();
+                text += Waiting();
                 foreach (string answer in answers)
                 {
                     if (text.Contains(answer))
@@ -171,6 +171,9 @@ namespace SrlDotNet
             }
             return text;
         }
+
+        /// <summary>What has arrived; Mono's ReadExisting blocks while nothing has.</summary>
+        private string Waiting() => _port.BytesToRead > 0 ? _port.ReadExisting() : "";
 
         private void Progress(SrlFirmwareUpdateStatus status, int percent)
         {

@@ -121,6 +121,20 @@ namespace Tests
                 WinRTSensor inclinometer = sensors.Sensor(SensorType.Inclinometer).Value;
                 Assert.Equal(WinRTFailureReason.OtherReason, Refusal(() => inclinometer.SetProperty(ReadWriteSensorProperty.ReadingType, "Relative")).Reason);
                 Assert.Equal("Absolute", inclinometer.GetProperty(ReadWriteSensorProperty.ReadingType));
+
+                var received = new List<double>();
+                Func<int> count = () => { lock (received) return received.Count; };
+                var relative = new Win10RelativeOrientation();
+                relative.InitDefault(1000, (record, error, type) => { lock (received) received.Add(record.Data[0]); }).Wait();
+                relative.StartEvent();
+                relative.SetProperty(ReadWriteSensorProperty.ReadingType, "Absolute");
+                int switched = count();
+                Assert.True(Wait.Until(() => count() >= switched + 2, 3000));
+                relative.StopEvent();
+                int stopped = count();
+                System.Threading.Thread.Sleep(400);
+                Assert.Equal(stopped, count());
+                Assert.All(received.Skip(switched), w => Assert.Equal(1, w));
             }
         }
 
@@ -165,9 +179,12 @@ namespace Tests
             {
                 WinRTSensor barometer = sensors.Sensor(SensorType.Barometer).Value;
                 Assert.True(barometer.StartEvent());
+                Assert.True(barometer.StartEvent());
                 Assert.True(Wait.Until(() => sensors.ReceivedCount >= 2, 3000));
                 Assert.True(barometer.StopEvent());
-                System.Threading.Thread.Sleep(150);
+                int once = sensors.ReceivedCount;
+                Assert.True(Wait.Until(() => sensors.ReceivedCount >= once + 2, 3000));
+                Assert.True(barometer.StopEvent());
                 int stopped = sensors.ReceivedCount;
                 System.Threading.Thread.Sleep(400);
                 Assert.Equal(stopped, sensors.ReceivedCount);

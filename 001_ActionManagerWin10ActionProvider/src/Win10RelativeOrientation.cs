@@ -13,11 +13,10 @@ namespace ActionManager.Win10ActionProvider.Sensors
     class Win10RelativeOrientation : ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors.Win10OrientationSensor
     {
         private const SensorType SENSOR_TYPE = SensorType.RelativeOrientationSensor;
-        private WinRTActionProvider.Abstract.NewSensorDataReceived _dataReceived;
 
         public async override Task InitDefault(uint timeout, WinRTActionProvider.Abstract.NewSensorDataReceived newSensorDataHandler)
         {
-            _dataReceived = newSensorDataHandler;
+            DataReceived = newSensorDataHandler;
             // Assigns the sensor field inherited from Win10OrientationSensor with relative readings, so
             // the base class reads this sensor; null when the device has none.
             _sensor = await Task.Run(() => OrientationSensor.GetDefaultForRelativeReadings()).ConfigureAwait(false);
@@ -32,18 +31,6 @@ namespace ActionManager.Win10ActionProvider.Sensors
             get
             {
                 return SENSOR_TYPE;
-            }
-        }
-
-        protected override WinRTActionProvider.Abstract.NewSensorDataReceived DataReceived
-        {
-            get
-            {
-                return _dataReceived;
-            }
-            set
-            {
-                _dataReceived = value;
             }
         }
     }

@@ -22,16 +22,24 @@ namespace Windows.Devices.Sensors
     internal class ReadingEvent<TSender, TArgs>
     {
         private TypedEventHandler<TSender, TArgs> _handlers;
+        private Func<TArgs> _args;
 
+        /// <summary>Adding hands on the reading factory; removing keeps it. Once removed, a handler gets no more readings.</summary>
         internal void Change(SensorCore core, TypedEventHandler<TSender, TArgs> handler, bool add, TSender sender, Func<TArgs> args)
         {
             lock (this)
+            {
                 _handlers = add ? _handlers + handler : _handlers - handler;
+                _args = add ? args : _args;
+            }
             core.Watch(_handlers != null, () =>
             {
-                TArgs e = core.Section.HasReading ? args() : default(TArgs);
-                if (e != null)
-                    _handlers?.Invoke(sender, e);
+                lock (this)
+                {
+                    TArgs e = core.Section.HasReading && _handlers != null ? _args() : default(TArgs);
+                    if (e != null)
+                        _handlers.Invoke(sender, e);
+                }
             });
         }
     }

@@ -1,7 +1,8 @@
 // The sensor host's part of the example: SensorHost [event seconds]
 // creates the plug-in's Win10SensorDataProvider, starts discovery and prints each sensor reported (or
-// its failure); then for each sensor its properties and one reading, a report interval it accepts and
-// one below its minimum (with the refusal), and the readings its events deliver for a moment.
+// its failure); then for each sensor its properties and one reading, a report interval it accepts and,
+// where it has a minimum above 0, one below it (with the refusal), and the readings its events deliver
+// for a moment.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,7 +52,8 @@ namespace SensorHost
 
                 uint.TryParse(properties.FirstOrDefault(p => p.Name == "MinimumReportInterval")?.Value, out uint minimum);
                 Try($"report interval {minimum}", () => { sensor.SetProperty(ReadWriteSensorProperty.ReportInterval, minimum); return "set"; });
-                Try($"report interval {minimum - 1}", () => { sensor.SetProperty(ReadWriteSensorProperty.ReportInterval, minimum - 1); return "set"; });
+                if (minimum > 0)
+                    Try($"report interval {minimum - 1}", () => { sensor.SetProperty(ReadWriteSensorProperty.ReportInterval, minimum - 1); return "set"; });
 
                 if (sensor.StartEvent())
                 {

@@ -22,12 +22,12 @@ namespace Tests
                     Environment.SetEnvironmentVariable("WMI_REPOSITORY", null);
                 }
 
-                Assert.Contains("Radio Bridge,2.12.28,USB\\VID_099E&PID_070B", File.ReadAllText(folder.File("driver.csv")));
+                Assert.Contains("\"Radio Bridge\",2.12.28,USB\\VID_099E&PID_070B", File.ReadAllText(folder.File("driver.csv")));
                 Assert.Contains("KB4023057", File.ReadAllText(folder.File("hotfix.csv")));
                 string yellowbang = File.ReadAllText(folder.File("yellowbang.csv"));
                 Assert.Contains("Broken Modem", yellowbang);
                 Assert.DoesNotContain("Working Hub", yellowbang);
-                Assert.Contains("Module Tools,1.4.2", File.ReadAllText(folder.File("package.csv")));
+                Assert.Contains("\"Module Tools\",1.4.2", File.ReadAllText(folder.File("package.csv")));
             }
         }
     }

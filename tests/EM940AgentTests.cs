@@ -84,12 +84,18 @@ namespace Tests
         public void J11_RemovalReleasesTheModuleAndEndsTheAgent()
         {
             using (var bays = new BayFolder(2, "099E", "070B", "BAW0011", "EM940"))
+            using (var radio = new Radio(bays.Folder.Path, "Radio=Mikimoto\nVersion=V1.4.2\nModel=MICMSD900\n"))
+            using (var port = new MachineKey(PortKey("BAW0011", "A") + @"\0000\Device Parameters"))
+            using (var indications = new MachineKey(Indications))
             {
+                port.Set("PortName", radio.Port);
                 var agent = Start("BAW0011");
                 Assert.True(Wait.Until(() => File.Exists(bays.File("claim"))));
                 File.Delete(bays.File("txt"));
                 Assert.True(agent.Ended());
                 Assert.False(File.Exists(bays.File("claim")));
+                // The version read queued before the detach ends after it, and the process lives on.
+                Assert.True(Wait.Until(() => "V1.4.2".Equals(indications.Get("UpdatedFirmwareVersion_2"))));
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -143,6 +144,9 @@ namespace Tests
         public AgentRun(string assembly, string type, params string[] args)
         {
             SerialEvents.SerialPortEvents.Enable();
+            // Each start is a new process: the program's agent instance is made afresh.
+            foreach (FieldInfo field in Assembly.Load(assembly).GetType(type, true).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                field.SetValue(null, null);
             _thread = new Thread(() => Programs.RunMain(assembly, type, args)) { IsBackground = true };
             _thread.Start();
         }

@@ -18,16 +18,16 @@ namespace checkversion
             // output.
             FileStream csvFS = new FileStream(csvName, FileMode.Create);
             // Encoding.Default is the machine's ANSI code page, not UTF-8.
-            StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
+            using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "Device ,DriverVersion,deviceID\n";
             ManagementObjectSearcher searcher;
             searcher =new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
             ManagementObjectCollection Devices = searcher.Get();
             foreach (ManagementObject Device in Devices)
             {
-                // A null property formats as an empty field.
-                string Aline = string.Format("{0},{1},{2}\n ",
-                    Device["DeviceName"],
+                // A null property formats as an empty field; the name is quoted, as it may hold commas.
+                string Aline = string.Format("\"{0}\",{1},{2}\n",
+                    Device["DeviceName"]?.ToString().Replace("\"", "\"\""),
                     Device["DriverVersion"],
                     Device["DeviceID"]);
                 lineStr += Aline;
@@ -41,7 +41,7 @@ namespace checkversion
         {
             string csvName = path + @"\hotfix.csv";
             FileStream csvFS = new FileStream(csvName, FileMode.Create);
-            StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
+            using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "hotfixID\n";
             ManagementObjectSearcher searcher;
             searcher = new ManagementObjectSearcher("Select * from Win32_QuickFixEngineering");
@@ -61,7 +61,7 @@ namespace checkversion
         {
             string csvName = path + @"\yellowbang.csv";
             FileStream csvFS = new FileStream(csvName, FileMode.Create);
-            StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
+            using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "devicename,deviceID\n";
             ManagementObjectSearcher searcher;
             // A nonzero ConfigManagerErrorCode marks a device with a reported problem; if no
@@ -70,8 +70,8 @@ namespace checkversion
             ManagementObjectCollection Devices = searcher.Get();
             foreach (ManagementObject Device in Devices)
             {
-                string Aline = string.Format("{0},{1}\n",
-                                Device["Name"],
+                string Aline = string.Format("\"{0}\",{1}\n",
+                                Device["Name"]?.ToString().Replace("\"", "\"\""),
                                 Device["DeviceID"]);
                 lineStr += Aline;
             }
@@ -84,7 +84,7 @@ namespace checkversion
         {
             string csvName = path + @"\package.csv";
             FileStream csvFS = new FileStream(csvName, FileMode.Create);
-            StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
+            using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "DeviceName,version\n";
             ManagementObjectSearcher searcher;
             // Win32_Product lists only software installed through Windows Installer, so programs
@@ -93,8 +93,8 @@ namespace checkversion
             ManagementObjectCollection Devices = searcher.Get();
             foreach (ManagementObject Device in Devices)
             {
-                string Aline = string.Format("{0},{1}\n",
-                                Device["Name"],
+                string Aline = string.Format("\"{0}\",{1}\n",
+                                Device["Name"]?.ToString().Replace("\"", "\"\""),
                                 Device["version"]);
                 lineStr += Aline;
             }

@@ -33,7 +33,7 @@ namespace registry_tool
                 // CreateSubKey opens the key or creates it empty, so building the report can add
                 // keys, and a new key yields no rows. Each node needs path, name and value child
                 // elements, or the indexer returns null and this throws.
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.CurrentUser.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
 
@@ -63,7 +63,7 @@ namespace registry_tool
             XmlNodeList nodeList = xml.SelectNodes("/registry/HKEY_LOCAL_MACHINE");
             foreach (XmlNode node in nodeList)
             {
-                RegistryKey key = Registry.LocalMachine.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.LocalMachine.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
                     if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
@@ -83,7 +83,7 @@ namespace registry_tool
             XmlNodeList nodeList2 = xml.SelectNodes("/registry/HKEY_CLASSES_ROOT");
             foreach (XmlNode node in nodeList2)
             {
-                RegistryKey key = Registry.ClassesRoot.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.ClassesRoot.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
                     if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
@@ -103,7 +103,7 @@ namespace registry_tool
             XmlNodeList nodeList3 = xml.SelectNodes("/registry/HKEY_USERS");
             foreach (XmlNode node in nodeList3)
             {
-                RegistryKey key = Registry.Users.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.Users.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
                     if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
@@ -122,7 +122,7 @@ namespace registry_tool
             XmlNodeList nodeList4 = xml.SelectNodes("/registry/HKEY_CURRENT_CONFIG");
             foreach (XmlNode node in nodeList4)
             {
-                RegistryKey key = Registry.CurrentConfig.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.CurrentConfig.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
 
@@ -155,7 +155,7 @@ namespace registry_tool
             XmlNodeList nodeList = xml.SelectNodes("/registry/HKEY_CURRENT_USER");
             foreach (XmlNode node in nodeList)
             {
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.CurrentUser.CreateSubKey(node["path"].InnerText);
                 // Only "dword" and "string" are handled, compared case-sensitively. Any other
                 // valuekind leaves the entry unwritten with no message. Every node must have a
                 // valuekind element or this throws.
@@ -181,7 +181,7 @@ namespace registry_tool
             XmlNodeList nodeList = xml.SelectNodes("/registry/HKEY_USERS");
             foreach (XmlNode node in nodeList)
             {
-                RegistryKey key = Registry.Users.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.Users.CreateSubKey(node["path"].InnerText);
                 if (node["valuekind"].InnerText == "dword")
                 {
                     key.SetValue(node["name"].InnerText, node["value"].InnerText, RegistryValueKind.DWord);
@@ -202,7 +202,7 @@ namespace registry_tool
             XmlNodeList nodeList = xml.SelectNodes("/registry/HKEY_CLASSES_ROOT");
             foreach (XmlNode node in nodeList)
             {
-                RegistryKey key = Registry.ClassesRoot.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.ClassesRoot.CreateSubKey(node["path"].InnerText);
                 if (node["valuekind"].InnerText == "dword")
                 {
                     key.SetValue(node["name"].InnerText, node["value"].InnerText, RegistryValueKind.DWord);
@@ -222,7 +222,7 @@ namespace registry_tool
             XmlNodeList nodeList = xml.SelectNodes("/registry/HKEY_LOCAL_MACHINE");
             foreach (XmlNode node in nodeList)
             {
-               RegistryKey key = Registry.LocalMachine.CreateSubKey(node["path"].InnerText);
+               using RegistryKey key = Registry.LocalMachine.CreateSubKey(node["path"].InnerText);
                 if (node["valuekind"].InnerText == "dword")
                 {
                     key.SetValue(node["name"].InnerText, node["value"].InnerText, RegistryValueKind.DWord);
@@ -242,7 +242,7 @@ namespace registry_tool
             XmlNodeList nodeList = xml.SelectNodes("/registry/HKEY_CURRENT_CONFIG");
             foreach (XmlNode node in nodeList)
             {
-                RegistryKey key = Registry.CurrentConfig.CreateSubKey(node["path"].InnerText);
+                using RegistryKey key = Registry.CurrentConfig.CreateSubKey(node["path"].InnerText);
                 if (node["valuekind"].InnerText == "dword")
                 {
                     key.SetValue(node["name"].InnerText, node["value"].InnerText, RegistryValueKind.DWord);

@@ -552,13 +552,13 @@ namespace EM120Agent
 						
 						deviceProperties.Add(EM120Agent.EM120AgentClass.CirronetCOMPort, _comPortRegKeyPath);
 						deviceProperties.Add(EM120Agent.EM120AgentClass.FirmwareVersion, _firmwareVersion);		
-						// The snapshot is taken before SetProperties. If that call throws, the
-						// same values are not sent again until one of them changes.
-						_lastModTypeSet  = _comPortRegKeyPath;
-						_lastFirmwareSet = _firmwareVersion;
 						#endregion
 				
 						agentAdapter.SetProperties(deviceProperties);		
+						// The snapshot is taken once SetProperties has succeeded, so values it
+						// failed to send are sent again on the next export.
+						_lastModTypeSet  = _comPortRegKeyPath;
+						_lastFirmwareSet = _firmwareVersion;
 					}
 				}
 			} 
@@ -903,7 +903,14 @@ namespace EM120Agent
 			if(_processComplete)
 			{
 				// Trigger the ExportProperties Thread to update the module data
-				autoEvents_ExportProps.Set();
+				try
+				{
+					autoEvents_ExportProps.Set();
+				}
+				catch (ObjectDisposedException)
+				{
+					// The module was detached meanwhile: there is no loop left to export.
+				}
 			}
 		}
 
@@ -937,7 +944,8 @@ namespace EM120Agent
 					if (extractedCirronetVersionString.Length>0)
 					{
 						log.Info("CirronetVersion: " + extractedCirronetVersionString);
-						_firmwareVersion = extractedCirronetVersionString;
+						lock (_devMgmtMutex)
+							_firmwareVersion = extractedCirronetVersionString;
 						bStatus = true;
 					}
               	}

@@ -367,12 +367,15 @@ namespace EM940Agent
           // A missing value unboxes null and throws, as does a value that is not a DWORD; both are
           // caught and give false.
           Value = (int)subkey.GetValue(SetVbusInSuspendRegKey + moduleBay.ToString());
-          subkey.Close();
         }
       }
       catch (Exception ex)
       {
         Logger.Debug("SetVbusInSuspend Reg Key is not available: " + ex.ToString());
+      }
+      if (subkey != null)
+      {
+        subkey.Close();
       }
       if (hklmHive != null)
       {
@@ -423,7 +426,8 @@ namespace EM940Agent
       if (CurrentVbusInSuspend != VbusRegistrySetting)
       {
         CurrentVbusInSuspend = VbusRegistrySetting;
-        ModManAgent.SetVbusOnSuspend(CurrentVbusInSuspend);
+        // No adapter before the claim or after the release; the claim sends the setting itself.
+        ModManAgent?.SetVbusOnSuspend(CurrentVbusInSuspend);
       }
 
       string FwVersionRegistrySetting = GetFirmwareVersionUpdate();
@@ -675,11 +679,11 @@ namespace EM940Agent
               { FirmwareVersionName, MikimotoFirmwareVersion      },
             };
 
-            // The cache is updated before SetProperties is called.
+            ModManAgent.SetProperties(MyProperties);
+
+            // The cache is updated only once SetProperties has succeeded.
             cachedMikimotoPortName = MikimotoPortName;
             cachedMikimotoFirmwareVersion = MikimotoFirmwareVersion;
-
-            ModManAgent.SetProperties(MyProperties);
           }
         }
       }
@@ -830,7 +834,10 @@ namespace EM940Agent
         sp.Read(buf, 0, length);
 
         string temp = Encoding.ASCII.GetString(buf);
-        MikimotoInputData += temp;
+        lock (accessLock)
+        {
+          MikimotoInputData += temp;
+        }
       }
     }
 
@@ -960,7 +967,10 @@ namespace EM940Agent
           SendEscapeEnterCommandMode(sp);
           // Cleared after the escape sequence so the module's reply to it cannot be mistaken for
           // the version response.
-          MikimotoInputData = string.Empty;
+          lock (accessLock)
+          {
+            MikimotoInputData = string.Empty;
+          }
 
           SendQueryVersionCmd(sp);
           if (MikimotoInputData.Contains(MikimotoMarkerString, StringComparison.OrdinalIgnoreCase))
@@ -1021,7 +1031,14 @@ namespace EM940Agent
         // Set before the registry write so that, if the write raises a change notification, the
         // handler sees no difference and does not export again.
         CurrentUpdatedFirmwareVersion = MikimotoFirmwareVersion;
-        MikimotoVersAvailEvent.Set();
+        try
+        {
+          MikimotoVersAvailEvent.Set();
+        }
+        catch (ObjectDisposedException)
+        {
+          // The module was detached meanwhile: there is no loop left to export.
+        }
       }
       else
       {

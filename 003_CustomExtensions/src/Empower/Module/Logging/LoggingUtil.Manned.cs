@@ -74,7 +74,7 @@ namespace Empower.Module.Logging
                         logHeader.ActivateOptions();
                         logFooter.ActivateOptions();
 
-                        PatternLayout layout = new PatternLayout("%date{yyyy-MM-dd HH:mm:ss} [%thread] %-5level %logger{4] - - %message%newline") {
+                        PatternLayout layout = new PatternLayout("%date{yyyy-MM-dd HH:mm:ss} [%thread] %-5level %logger{4} - - %message%newline") {
                             Header = logHeader.Format(),
                             Footer = logFooter.Format()
                         };

@@ -69,6 +69,10 @@ namespace Tests
             using (new Setup("V1.5.0", boot: true))
             using (var hub = new HubRun("BrimetoEmpowerEM940", Type, 5))
                 Assert.Equal("NewModuleFirmwareAvailable V1.5.0", hub.Printed.WaitFor("NewModuleFirmwareAvailable"));
+            // The model, and with it the description, comes from the serial number just read.
+            using (new Setup("V1.4.2", serial: "BAY0042"))
+            using (var hub = new HubRun("BrimetoEmpowerEM940", Type, 5))
+                Assert.StartsWith("CustomDataChanged Description=EM940 RTK Radio Link (400 MHz only);", hub.Printed.WaitFor("CustomDataChanged"));
         }
 
         [Fact]
@@ -89,6 +93,10 @@ namespace Tests
                 File.Delete(setup.Bays.File("txt"));
                 Assert.True(Wait.Until(() => hub.Hub.Provider.ModuleFirmwareVersion == ""));
                 Assert.Equal("Unknown", hub.Hub.Provider.ModuleSerialNumber);
+
+                // A 400-only module inserted in its place is described by its own serial number.
+                File.WriteAllText(setup.Bays.File("txt"), "Token=4660\nVID=099E\nPID=070B\nSerialNumber=BAY0043\nModel=EM940\n");
+                Assert.NotNull(hub.Printed.WaitFor("CustomDataChanged Description=EM940 RTK Radio Link (400 MHz only)"));
             }
         }
 

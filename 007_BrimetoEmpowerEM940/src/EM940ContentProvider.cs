@@ -298,7 +298,7 @@ namespace Brimeto.Empower.EM940
             Dictionary<string, string> dict = _moduleManager.GetProperties(_moduleBayIndex);
             EM940Properties EM940Props = new EM940Properties();
             ExtractProperties(s, dict, out EM940Props);
-            SrlDotNet.SrlDefines.RadioModelMikimoto radioModel = GetRadioModelFromSerial(_EM940Properties._moduleSerialNumber);
+            SrlDotNet.SrlDefines.RadioModelMikimoto radioModel = GetRadioModelFromSerial(EM940Props._moduleSerialNumber);
             // Only the two known models override the description. NONE keeps the value taken from
             // the properties.
             switch (radioModel)
@@ -383,7 +383,7 @@ namespace Brimeto.Empower.EM940
             Dictionary<string, string> dict = _moduleManager.GetProperties(_moduleBayIndex);
             EM940Properties EM940Props = new EM940Properties();
             ExtractProperties(s, dict, out EM940Props);
-            SrlDotNet.SrlDefines.RadioModelMikimoto radioModel = GetRadioModelFromSerial(_EM940Properties._moduleSerialNumber);
+            SrlDotNet.SrlDefines.RadioModelMikimoto radioModel = GetRadioModelFromSerial(EM940Props._moduleSerialNumber);
             switch (radioModel)
             {
                case SrlDotNet.SrlDefines.RadioModelMikimoto.MICMSD900:

@@ -115,6 +115,19 @@ namespace Tests
                     Assert.Equal("True", setup.Bays.Value("records", "NotifyUserEnable"));
                 }
             }
+            // A module that never answers again after flashing fails the install once the 25 s wait is over.
+            using (var setup = new Setup(Properties("1.2.3.4")))
+            {
+                setup.Image("20261201", "1.2.4.0");
+                using (var hub = new HubRun("EM130ContentProvider", Type, 4))
+                {
+                    hub.Printed.WaitFor("NewModuleFirmwareAvailable");
+                    hub.Hub.Command("install 1.2.4.0");
+                    Assert.True(Wait.Until(() => setup.Bays.Value("records", "NotifyUserEnable") == "False"));
+                    File.Delete(setup.Device.DeviceFile);
+                    Assert.NotNull(hub.Printed.WaitFor("ModuleFirmwareInstallFailed", 40000));
+                }
+            }
         }
 
         [Fact]

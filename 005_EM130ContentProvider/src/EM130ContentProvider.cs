@@ -309,14 +309,14 @@ namespace EM130ContentProvider
 
                     StarGetInfoTimer();
 
-                    string recoveredVersion;
-                    // Exits only once GetHaLowModuleInfo succeeds. Within 25 s the reply must also
-                    // carry FirmwareVersion. After that, any successful reply ends the loop, and
-                    // recoveredVersion may then be null, which makes the version check below fail.
+                    string recoveredVersion = null;
+                    // Within 25 s only a reply that carries FirmwareVersion ends the loop. After
+                    // that the loop ends whether or not the module answers, and recoveredVersion
+                    // may then be null, which makes the version check below fail.
                     while (true)
                     {
                         if (_haLowModuleManager.GetHaLowModuleInfo(out var modProps) && 
-                            (modProps.TryGetValue("FirmwareVersion", out recoveredVersion) || !_genericLoopTimerRuning))
+                            modProps.TryGetValue("FirmwareVersion", out recoveredVersion) || !_genericLoopTimerRuning)
                         {
                             break;
                         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using ActionManager.Win10ActionProvider.Sensors;
 using ISHAutomation.CommonResources;
+using ISHAutomation.CommonResources.ActionManager.ActionProvider.Sensors;
 using SensorViewer.Common.Enums;
 using SensorViewer.Common.PropertiesViewModels;
 using Win10ActionProvider;
@@ -67,6 +68,22 @@ namespace Tests
                 Assert.Contains(sensors.Reported, r => r.Exception?.Sensor.SensorType == SensorType.Compass);
                 Assert.Contains(sensors.Reported, r => r.Exception?.Sensor.SensorType == SensorType.Pedometer);
                 Assert.Equal(found.Count, found.Select(s => s.SensorId).Distinct().Count());
+            }
+            // With no custom sensor ID defined, the device watcher still finds proximity sensors.
+            var definitions = CustomSensorXMLParser.SensorDefinitions.CustomSensors;
+            var defined = definitions.CustomSensorsArray;
+            definitions.CustomSensorsArray = new CustomSensorDefinition[0];
+            try
+            {
+                using (var sensors = new SensorsFile("[ProximitySensor]\nName=Proximity\nIsDetected=True\n"))
+                {
+                    Assert.Contains(sensors.Reported, r => r.Exception == null && r.Sensor.Key.SensorType == SensorType.ProximitySensor);
+                    Assert.DoesNotContain(sensors.Reported, r => r.Exception?.Message.Contains("custom") == true);
+                }
+            }
+            finally
+            {
+                definitions.CustomSensorsArray = defined;
             }
         }
 
@@ -135,6 +152,19 @@ namespace Tests
                 System.Threading.Thread.Sleep(400);
                 Assert.Equal(stopped, count());
                 Assert.All(received.Skip(switched), w => Assert.Equal(1, w));
+            }
+            // A change that cannot make the new instance keeps the old one's events going.
+            using (var sensors = new SensorsFile("[OrientationSensor]\nMinimumReportInterval=50\nW=1\n[Inclinometer]\nMinimumReportInterval=50\nPitchDegrees=1\n"))
+            {
+                foreach (SensorType type in new[] { SensorType.OrientationSensor, SensorType.Inclinometer })
+                {
+                    WinRTSensor sensor = sensors.Sensor(type).Value;
+                    sensor.StartEvent();
+                    Refusal(() => sensor.SetProperty(ReadWriteSensorProperty.ReadingType, "Relative"));
+                    int failed = sensors.ReceivedCount;
+                    Assert.True(Wait.Until(() => sensors.ReceivedCount >= failed + 2, 3000));
+                    sensor.StopEvent();
+                }
             }
         }
 

@@ -106,13 +106,15 @@ namespace ActionManager.Win10ActionProvider.Sensors
 
         /// <summary>
         /// Returns null at once. The reading reaches the caller later through _dataReceived when
-        /// the async read completes, so callers must not treat null as a missing reading.
+        /// the async read completes, so callers must not treat null as a missing reading. A read
+        /// that fails or is cancelled, or that ends after Clear, hands on nothing.
         /// </summary>
         protected override SensorRecord Poll(uint timeout)
         {
             _sensor.GetCurrentReadingAsync().Completed += (info, status) =>
                                                           {
-                                                              _dataReceived(GetSensorRecord(info.GetResults()), null, SensorEventType.None);
+                                                              if (status == Windows.Foundation.AsyncStatus.Completed)
+                                                                  _dataReceived?.Invoke(GetSensorRecord(info.GetResults()), null, SensorEventType.None);
                                                           };
             return null;
         }
@@ -139,8 +141,7 @@ namespace ActionManager.Win10ActionProvider.Sensors
         private void ReadingChanged(object sender, ActivitySensorReadingChangedEventArgs e)
         {
             // After Clear the handler is null, so readings that are still raised are dropped here.
-            if (_dataReceived != null)
-                _dataReceived(GetSensorRecord(e.Reading), null, SensorEventType.None);
+            _dataReceived?.Invoke(GetSensorRecord(e.Reading), null, SensorEventType.None);
         }
 
         private SensorRecord GetSensorRecord(ActivitySensorReading reading)

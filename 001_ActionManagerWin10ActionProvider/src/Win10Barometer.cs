@@ -157,10 +157,7 @@ namespace ActionManager.Win10ActionProvider.Sensors
         private void ReadingChanged(object sender, BarometerReadingChangedEventArgs e)
         {
             // After Clear, readings still raised by the sensor are dropped here.
-            if (_dataReceived != null)
-            {
-                _dataReceived(GetSensorRecord(e.Reading), null, SensorEventType.DataUpdated);
-            }
+            _dataReceived?.Invoke(GetSensorRecord(e.Reading), null, SensorEventType.DataUpdated);
         }
 
         private SensorRecord GetSensorRecord(BarometerReading reading)

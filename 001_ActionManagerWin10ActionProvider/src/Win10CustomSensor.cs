@@ -320,12 +320,9 @@ namespace ActionManager.Win10ActionProvider.Sensors
 
         private void ReadingChanged(CustomSensor sender, CustomSensorReadingChangedEventArgs e)
         {
-            if (_dataReceived != null)
-            {
-                // Runs on whichever thread raises ReadingChanged; the second argument is always
-                // null here.
-                _dataReceived(GetSensorRecord(e.Reading), null, SensorEventType.NewDataReceived);
-            }
+            // Runs on whichever thread raises ReadingChanged; the second argument is always
+            // null here.
+            _dataReceived?.Invoke(GetSensorRecord(e.Reading), null, SensorEventType.NewDataReceived);
         }
 
         /// <summary>

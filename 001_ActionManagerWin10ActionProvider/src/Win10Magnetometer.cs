@@ -196,7 +196,7 @@ namespace ActionManager.Win10ActionProvider.Sensors
             
             return new SensorRecord
             {
-                Data = new[]
+                Data = new double[]
                 {
                     mX,
                     mY,

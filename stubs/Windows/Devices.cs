@@ -2,7 +2,7 @@
 // [CustomSensor] and [ProximitySensor] sections (see SensorFile.cs), each with its Name and, for custom
 // sensors, its InterfaceClass GUID. A device's id has the Windows form \\?\SENSOR#<DeviceId>#<n>#{class}\SENSOR.
 // A watcher reports, through Added and then EnumerationCompleted, the devices whose interface class its
-// selector names.
+// selector names; a selector whose parentheses do not pair is refused.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -42,7 +42,17 @@ namespace Windows.Devices.Enumeration
             return Devices().Where(s => classes.Contains(ClassOf(s))).Select(s => new DeviceInformation(s)).ToList();
         }
 
-        public static DeviceWatcher CreateWatcher(string aqsFilter) => new DeviceWatcher(aqsFilter);
+        /// <summary>An AQS filter whose parentheses do not pair is refused, as Windows refuses it.</summary>
+        public static DeviceWatcher CreateWatcher(string aqsFilter)
+        {
+            int depth = 0;
+            foreach (char c in aqsFilter)
+                if ((depth += c == '(' ? 1 : c == ')' ? -1 : 0) < 0)
+                    break;
+            if (depth != 0)
+                throw new ArgumentException("The parameter is incorrect.", nameof(aqsFilter));
+            return new DeviceWatcher(aqsFilter);
+        }
     }
 
     public sealed class DeviceWatcher

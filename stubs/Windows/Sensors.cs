@@ -381,15 +381,15 @@ namespace Windows.Devices.Sensors
     {
         internal MagnetometerReading(SensorCore c) : base(c)
         {
-            MagneticFieldX = c.Section.Number("MagneticFieldX");
-            MagneticFieldY = c.Section.Number("MagneticFieldY");
-            MagneticFieldZ = c.Section.Number("MagneticFieldZ");
+            MagneticFieldX = (float)c.Section.Number("MagneticFieldX");
+            MagneticFieldY = (float)c.Section.Number("MagneticFieldY");
+            MagneticFieldZ = (float)c.Section.Number("MagneticFieldZ");
             DirectionalAccuracy = c.Section.Enum<MagnetometerAccuracy>("DirectionalAccuracy");
         }
 
-        public double MagneticFieldX { get; }
-        public double MagneticFieldY { get; }
-        public double MagneticFieldZ { get; }
+        public float MagneticFieldX { get; }
+        public float MagneticFieldY { get; }
+        public float MagneticFieldZ { get; }
         public MagnetometerAccuracy DirectionalAccuracy { get; }
     }
 

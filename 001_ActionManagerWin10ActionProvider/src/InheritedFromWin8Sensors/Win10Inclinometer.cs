@@ -122,9 +122,13 @@ namespace ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors
                             // same OtherReason error.
                             newInclinometer = null;
                         }
-                        // On this path _sensor is unchanged and events stay stopped.
+                        // On this path _sensor is unchanged, and its stopped events start again.
                         if (newInclinometer == null)
                         {
+                            if (_dataReceived != null)
+                            {
+                                StartEvent();
+                            }
                             throw new WinRTApiException(WinRTFailureReason.OtherReason,
                                 string.Format("{0} property change failed for sensor {1}. Cannot create new sensor instance for {2}.", property, SensorType, newType));
                         }

@@ -73,8 +73,8 @@ namespace ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors
                         _sensor.ReportInterval = newInterval;
                         break;
                     default:
-                        throw new WinRTApiException(WinRTFailureReason.InvalidPropertyValue,
-                            InvalidPropertyValueErrorMessage(property, value));
+                        throw new WinRTApiException(WinRTFailureReason.PropertyNotExists,
+                            PropertyNotExistsErrorMessage(property.ToString()));
                 }
             }
             catch (WinRTApiException)

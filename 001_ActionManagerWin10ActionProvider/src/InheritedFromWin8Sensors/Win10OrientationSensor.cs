@@ -171,9 +171,14 @@ namespace ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors
 								newSensor = null;
 							}
 
-							// On failure _sensor still holds the old instance.
+							// On failure _sensor still holds the old instance, and its stopped
+							// events start again.
 							if (newSensor == null)
 							{
+								if (_dataReceived != null)
+								{
+									StartEvent();
+								}
 								throw new WinRTApiException(WinRTFailureReason.SensorMissingFromSystem, $"{property} property change failed for sensor {SensorType}. Cannot create new sensor instance for {valueReadingType}.");
 							}
 

@@ -124,6 +124,11 @@ namespace Win10ActionProvider
                 // for every custom sensor.
                 result += "System.Devices.InterfaceClassGuid: = \"{" + guid + "-766d-4333-8262-27e82dd158b1}\"";
             }
+            // With no custom sensor ID the watcher looks for proximity sensors alone.
+            if (result.IsNullOrEmpty())
+            {
+                return Windows.Devices.Sensors.ProximitySensor.GetDeviceSelector();
+            }
             // Closes the OR list opened by "((". The enabled filter then closes the outer group,
             // and the proximity selector is ORed in so the same watcher also finds proximity
             // sensors.
@@ -142,7 +147,7 @@ namespace Win10ActionProvider
                 var sensorSelectorString = CreateCustomSensorSelectorString(); 
                 _watcher = DeviceInformation.CreateWatcher(sensorSelectorString);
                 _watcher.Added += OnNewAsyncSensorAdded;
-                var e = new AutoResetEvent(false);
+                using var e = new AutoResetEvent(false);
                 TypedEventHandler<DeviceWatcher, object> enumerationCompleted =
                     delegate { e.Set(); };
                 _watcher.EnumerationCompleted += enumerationCompleted;

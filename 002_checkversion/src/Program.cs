@@ -20,17 +20,15 @@ namespace checkversion
             // Encoding.Default is the machine's ANSI code page, not UTF-8.
             using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "Device ,DriverVersion,deviceID\n";
-            ManagementObjectSearcher searcher;
-            searcher =new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
             ManagementObjectCollection Devices = searcher.Get();
             foreach (ManagementObject Device in Devices)
             {
                 // A null property formats as an empty field; the name is quoted, as it may hold commas.
-                string Aline = string.Format("\"{0}\",{1},{2}\n",
+                lineStr += string.Format("\"{0}\",{1},{2}\n",
                     Device["DeviceName"]?.ToString().Replace("\"", "\"\""),
                     Device["DriverVersion"],
                     Device["DeviceID"]);
-                lineStr += Aline;
             }
             
             csvSW.WriteLine(lineStr);
@@ -43,14 +41,12 @@ namespace checkversion
             FileStream csvFS = new FileStream(csvName, FileMode.Create);
             using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "hotfixID\n";
-            ManagementObjectSearcher searcher;
-            searcher = new ManagementObjectSearcher("Select * from Win32_QuickFixEngineering");
-            ManagementObjectCollection Devices = searcher.Get();
-            foreach (ManagementObject Device in Devices)
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_QuickFixEngineering");
+            ManagementObjectCollection hotfixes = searcher.Get();
+            foreach (ManagementObject hotfix in hotfixes)
             {
-                string Aline = string.Format("{0}\n",
-                                Device["HotFixID"]);
-                lineStr += Aline;
+                lineStr += string.Format("{0}\n",
+                                hotfix["HotFixID"]);
             }
 
             csvSW.WriteLine(lineStr);
@@ -63,17 +59,15 @@ namespace checkversion
             FileStream csvFS = new FileStream(csvName, FileMode.Create);
             using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "devicename,deviceID\n";
-            ManagementObjectSearcher searcher;
             // A nonzero ConfigManagerErrorCode marks a device with a reported problem; if no
             // device has one, the file holds only the header.
-            searcher = new ManagementObjectSearcher("Select *  FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select *  FROM Win32_PnPEntity WHERE ConfigManagerErrorCode <> 0");
             ManagementObjectCollection Devices = searcher.Get();
             foreach (ManagementObject Device in Devices)
             {
-                string Aline = string.Format("\"{0}\",{1}\n",
+                lineStr += string.Format("\"{0}\",{1}\n",
                                 Device["Name"]?.ToString().Replace("\"", "\"\""),
                                 Device["DeviceID"]);
-                lineStr += Aline;
             }
 
             csvSW.WriteLine(lineStr);
@@ -86,17 +80,15 @@ namespace checkversion
             FileStream csvFS = new FileStream(csvName, FileMode.Create);
             using StreamWriter csvSW = new StreamWriter(csvFS, System.Text.Encoding.Default);
             string lineStr = "DeviceName,version\n";
-            ManagementObjectSearcher searcher;
             // Win32_Product lists only software installed through Windows Installer, so programs
             // installed any other way do not appear in package.csv.
-            searcher = new ManagementObjectSearcher("Select *  FROM Win32_Product ");
-            ManagementObjectCollection Devices = searcher.Get();
-            foreach (ManagementObject Device in Devices)
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select *  FROM Win32_Product ");
+            ManagementObjectCollection products = searcher.Get();
+            foreach (ManagementObject product in products)
             {
-                string Aline = string.Format("\"{0}\",{1}\n",
-                                Device["Name"]?.ToString().Replace("\"", "\"\""),
-                                Device["version"]);
-                lineStr += Aline;
+                lineStr += string.Format("\"{0}\",{1}\n",
+                                product["Name"]?.ToString().Replace("\"", "\"\""),
+                                product["version"]);
             }
 
             csvSW.WriteLine(lineStr);
@@ -106,16 +98,16 @@ namespace checkversion
 
         static void Main(string[] args)
         {
-            Program pro = new Program();
+            Program program = new Program();
 
-            string path = System.Environment.CurrentDirectory;//get current fold
+            string path = System.Environment.CurrentDirectory;
 
             // These run in turn, so an exception in one skips the remaining files and the final
             // message.
-            pro.driver(path);
-            pro.hotfix(path);
-            pro.yellowbang(path);
-            pro.package(path);
+            program.driver(path);
+            program.hotfix(path);
+            program.yellowbang(path);
+            program.package(path);
 
             Console.WriteLine("finish!!!!!");         
         }

@@ -16,9 +16,9 @@ namespace registry_tool
         //讀取registry.xml文件內容  寫出到readregistry.csv
         public void getregistry(string path)
         {
-            string Writestring = path + "\\"+"readregistry.csv";
-            int changed = 0;
-            FileStream fp = new FileStream(Writestring, FileMode.Create);
+            string csvName = path + "\\readregistry.csv";
+            int matches = 0;
+            FileStream fp = new FileStream(csvName, FileMode.Create);
             // Encoding.Default is the machine's ANSI code page, so characters outside it may not
             // survive in the CSV.
             StreamWriter sw = new StreamWriter(fp, Encoding.Default);
@@ -26,9 +26,8 @@ namespace registry_tool
             XmlDocument xml = new XmlDocument();
             xml.Load(path + "\\registry.xml");
             // This start value is never written out, because every row sets Y or N first.
-            String changed1 = "y";
-            XmlNodeList nodeList1 = xml.SelectNodes("/registry/HKEY_CURRENT_USER");
-            foreach (XmlNode node in nodeList1)
+            String match = "y";
+            foreach (XmlNode node in xml.SelectNodes("/registry/HKEY_CURRENT_USER"))
             {
                 // CreateSubKey opens the key or creates it empty, so building the report can add
                 // keys, and a new key yields no rows. Each node needs path, name and value child
@@ -42,107 +41,98 @@ namespace registry_tool
                     // every other value in the same key is listed as N. The match is ordinal and
                     // case-sensitive, and a DWORD is compared as decimal text, so a stored 16
                     // matches only "16".
-                    if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
+                    if (keyname == node["name"].InnerText && key.GetValue(keyname).ToString() == node["value"].InnerText)
                     {
-                        changed1 = "Y";
+                        match = "Y";
                         // This counts matches across all five hives. A key listed in several nodes
                         // has its rows written once per node, and can count a match once per node.
-                        changed += 1;
+                        matches += 1;
                     }
                     else
                     {
-                        changed1 = "N";
+                        match = "N";
                     }
                     // A space comes before the comma after the value, so the third column carries
                     // a trailing space.
-                    String s1 = string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname.ToString()), changed1);
-                    s += s1;
+                    s += string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname), match);
 
                 }
             }
-            XmlNodeList nodeList = xml.SelectNodes("/registry/HKEY_LOCAL_MACHINE");
-            foreach (XmlNode node in nodeList)
+            foreach (XmlNode node in xml.SelectNodes("/registry/HKEY_LOCAL_MACHINE"))
             {
                 using RegistryKey key = Registry.LocalMachine.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
-                    if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
+                    if (keyname == node["name"].InnerText && key.GetValue(keyname).ToString() == node["value"].InnerText)
                     {
-                        changed1 = "Y";
-                        changed += 1;
+                        match = "Y";
+                        matches += 1;
                     }
                     else
                     {
-                        changed1 = "N";
+                        match = "N";
                     }
-                    String s1 = string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname.ToString()), changed1);
-                    s += s1;
+                    s += string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname), match);
                 }
             }
 
-            XmlNodeList nodeList2 = xml.SelectNodes("/registry/HKEY_CLASSES_ROOT");
-            foreach (XmlNode node in nodeList2)
+            foreach (XmlNode node in xml.SelectNodes("/registry/HKEY_CLASSES_ROOT"))
             {
                 using RegistryKey key = Registry.ClassesRoot.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
-                    if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
+                    if (keyname == node["name"].InnerText && key.GetValue(keyname).ToString() == node["value"].InnerText)
                     {
-                        changed1 = "Y";
-                        changed += 1;
+                        match = "Y";
+                        matches += 1;
                     }
                     else
                     {
-                        changed1 = "N";
+                        match = "N";
                     }
-                    String s1 = string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname.ToString()), changed1);
-                    s += s1;
+                    s += string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname), match);
                 }
             }
 
-            XmlNodeList nodeList3 = xml.SelectNodes("/registry/HKEY_USERS");
-            foreach (XmlNode node in nodeList3)
+            foreach (XmlNode node in xml.SelectNodes("/registry/HKEY_USERS"))
             {
                 using RegistryKey key = Registry.Users.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
-                    if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
+                    if (keyname == node["name"].InnerText && key.GetValue(keyname).ToString() == node["value"].InnerText)
                     {
-                        changed1 = "Y";
-                        changed += 1;
+                        match = "Y";
+                        matches += 1;
                     }
                     else
                     {
-                        changed1 = "N";
+                        match = "N";
                     }
-                    String s1 = string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname.ToString()), changed1);
-                    s += s1;
+                    s += string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname), match);
                 }
             }
-            XmlNodeList nodeList4 = xml.SelectNodes("/registry/HKEY_CURRENT_CONFIG");
-            foreach (XmlNode node in nodeList4)
+            foreach (XmlNode node in xml.SelectNodes("/registry/HKEY_CURRENT_CONFIG"))
             {
                 using RegistryKey key = Registry.CurrentConfig.CreateSubKey(node["path"].InnerText);
                 foreach (string keyname in key.GetValueNames())
                 {
 
-                    if (keyname == node["name"].InnerText && key.GetValue(keyname.ToString()).ToString() == node["value"].InnerText)
+                    if (keyname == node["name"].InnerText && key.GetValue(keyname).ToString() == node["value"].InnerText)
                     {
-                        changed1 = "Y";
-                        changed += 1;
+                        match = "Y";
+                        matches += 1;
                     }
                     else
                     {
-                        changed1 = "N";
+                        match = "N";
                     }
-                    String s1 = string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname.ToString()), changed1);
-                    s += s1;
+                    s += string.Format("{0},{1},{2} ,{3}\n", key.Name, keyname, key.GetValue(keyname), match);
                 }
             }
 
             // The total goes on the last line with no label, and WriteLine then adds one more line
             // break.
-            s += changed;
+            s += matches;
             sw.WriteLine(s);
             sw.Close();
         }

@@ -42,7 +42,7 @@ namespace EM130Common
         public const string Firmware = @"Firmware";
         public const string VortexHaLowTest = @"Vortex HaLow Test";
         public const string ProductName = @"EM130 Module Support";
-        public const string ContentProvidertName = @"Content Provider";
+        public const string ContentProviderName = @"Content Provider";
         public const string Temp = @"Temp";
 
         /// <summary>

@@ -69,8 +69,8 @@ namespace EM130Common
                 {
                     // Trailing NULs and line endings padding the OTP text are trimmed before
                     // parsing. Deserialize reports its own parse errors through exception, so this
-                    // catch only sees other failures, such as the cast.
-                    var imModule = (IMModule)Deserialize<IMModule>(data.TrimEnd('\0', '\r', '\n'), out exception);
+                    // catch only sees other failures.
+                    var imModule = Deserialize<IMModule>(data.TrimEnd('\0', '\r', '\n'), out exception);
                     if (imModule != null)
                     {
                         return imModule.SerialNumber;
@@ -86,7 +86,7 @@ namespace EM130Common
         }
 
         /// <summary>
-        /// Update IM iamge
+        /// Update IM image
         /// </summary>
         /// <param name="updatefile"></param>
         /// <returns></returns>
@@ -126,10 +126,10 @@ namespace EM130Common
                         // All 2048 bytes are decoded. The JSON sits at the start and NUL padding
                         // fills the rest, for example 80 bytes of JSON then 1968 NULs, which
                         // TrimEnd removes.
-                        var headerSting = Encoding.UTF8.GetString(data);
-                        if (!string.IsNullOrEmpty(headerSting))
+                        var headerString = Encoding.UTF8.GetString(data);
+                        if (!string.IsNullOrEmpty(headerString))
                         {
-                            var binHeaderDataObj = (UpdateBinaryHeader)Deserialize<UpdateBinaryHeader>(headerSting.TrimEnd('\0', '\r', '\n'), out exception);
+                            var binHeaderDataObj = Deserialize<UpdateBinaryHeader>(headerString.TrimEnd('\0', '\r', '\n'), out exception);
                             if (binHeaderDataObj != null)
                             {
                                 return binHeaderDataObj.FWVersion;
@@ -147,10 +147,9 @@ namespace EM130Common
         }
 
         /// <summary>
-        /// Never throws. A parse failure returns null and sets exception, and callers cast the
-        /// object to T.
+        /// Never throws. A parse failure returns null and sets exception.
         /// </summary>
-        private object Deserialize<T>(string data, out Exception exception)
+        private T Deserialize<T>(string data, out Exception exception) where T : class
         {
             exception = null;
 
@@ -158,8 +157,8 @@ namespace EM130Common
             {
                 using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(data)))
                 {
-                    var imModule = new DataContractJsonSerializer(typeof(T));
-                    return imModule.ReadObject(ms);
+                    var serializer = new DataContractJsonSerializer(typeof(T));
+                    return (T)serializer.ReadObject(ms);
                 }
             }
             catch (Exception e)

@@ -48,16 +48,13 @@ namespace EM130ContentProvider
 
         #region Private Members
 
-        private Brimeto.Empower.Manager.ModuleManager _moduleManager;
+        private ModuleManager _moduleManager;
         /// <summary>
         /// Stays uint.MaxValue until OnCreate assigns the real bay.
         /// </summary>
         private uint _moduleBayIndex = uint.MaxValue;
         private readonly bool _useUSBDetails;
-        /// <summary>
-        /// Formats as "0.4".
-        /// </summary>
-        private readonly string _contentProviderVersion = $"{0}.{4}";
+        private readonly string _contentProviderVersion = "0.4";
         private string _manufacturer = "Brimeto Inc.";
         private string _productName = "EM130";
         private string _moduleSerialNumber = _defaultUnknownString;
@@ -75,7 +72,7 @@ namespace EM130ContentProvider
         /// 130.5 / 100 = 1.305, so each timer tick stands for 1% of the average install time and
         /// fires every 1305 ms.
         /// </summary>
-        private readonly double _updateProgressSingleIncrement = (130.5 / 100);
+        private readonly double _updateProgressSingleIncrement = _updateAverageTimeSec / 100;
 
         // get extended info about HaLow device timer
         private System.Timers.Timer _getInfoTimer;
@@ -84,7 +81,7 @@ namespace EM130ContentProvider
         /// s.
         /// </summary>
         private const double _getInfoTimerIntervalMs = 25000;
-        private bool _genericLoopTimerRuning = false;
+        private bool _getInfoTimerRunning = false;
 
         // update module
         private const double _updateAverageTimeSec = 130.5;     // it takes 130.5s to update module with average EM130 unit
@@ -153,18 +150,16 @@ namespace EM130ContentProvider
                 // Each instance works in a new GUID-named subfolder under the cleared directory.
                 _haLowModuleManager = new EM130Common.HaLowModuleManager(Path.Combine(tempDir, Guid.NewGuid().ToString()));
 
-                const string exeName = @"VortexHaLowTest.exe";
-
                 // Get EM130 icon
                 var icon = Properties.Resources.Brimeto;
 
                 // The shortcut is added only when the tool is found through App Paths or in the
                 // default install folder.
-                if (FindAppPath(exeName,
-                                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Brimeto", "Vortex HaLow Test"),
+                if (FindAppPath(EM130Common.Constants.VortexHaLowTestExe,
+                                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Brimeto", EM130Common.Constants.VortexHaLowTest),
                                 out var halowUtilityFullPath))
                 {
-                    _defaultShortcuts.Add(new DefaultShortcut("HaLow Test", halowUtilityFullPath, "", icon));
+                    _defaultShortcuts.Add(new DefaultShortcut(EM130Common.Constants.HaLowTestShortcutName, halowUtilityFullPath, "", icon));
                 }
 
                 _moduleFirmwareUpdateFlags = ModuleFirmwareUpdateFlagsType.ModuleFirmwareUpdateSupported;
@@ -259,7 +254,7 @@ namespace EM130ContentProvider
             ModuleFirmwareDownloadCancelled?.Invoke();
         }
         
-        public void StartModuleFirmwareDownload(string vi)
+        public void StartModuleFirmwareDownload(string version)
         {
             ModuleFirmwareDownloadCancelled?.Invoke();
         }
@@ -274,7 +269,7 @@ namespace EM130ContentProvider
         /// reported as ModuleFirmwareInstallFailed. The call needs _updatefile to have been set by
         /// an earlier property read.
         /// </summary>
-        public async void StartModuleFirmwareInstall(string vi)
+        public async void StartModuleFirmwareInstall(string version)
         {
             try
             {
@@ -307,7 +302,7 @@ namespace EM130ContentProvider
                     // we can't do much while firmware update is in progress, just spin in loop until
                     // communication with device is possible again
 
-                    StarGetInfoTimer();
+                    StartGetInfoTimer();
 
                     string recoveredVersion = null;
                     // Within 25 s only a reply that carries FirmwareVersion ends the loop. After
@@ -316,7 +311,7 @@ namespace EM130ContentProvider
                     while (true)
                     {
                         if (_haLowModuleManager.GetHaLowModuleInfo(out var modProps) && 
-                            modProps.TryGetValue("FirmwareVersion", out recoveredVersion) || !_genericLoopTimerRuning)
+                            modProps.TryGetValue(EM130Common.Constants.PropFirmwareVersionName, out recoveredVersion) || !_getInfoTimerRunning)
                         {
                             break;
                         }
@@ -341,7 +336,7 @@ namespace EM130ContentProvider
                     }
 
                     if (Version.TryParse(recoveredVersion, out var actualVersion) &&
-                        Version.TryParse((string)expectedNewVersion, out var expectedVersion) && actualVersion.CompareTo(expectedVersion) == 0)
+                        Version.TryParse(expectedNewVersion, out var expectedVersion) && actualVersion.CompareTo(expectedVersion) == 0)
                     {
                         // all done
                         ModuleFirmwareInstallProgress?.Invoke(100, null);
@@ -406,21 +401,21 @@ namespace EM130ContentProvider
         /// TryGetValue writes null into the field when a key is missing, which is why each miss is
         /// reset to the unknown text.
         /// </summary>
-        private void ExtractProperties(Brimeto.Empower.Common.IModuleStatus s, Dictionary<string, string> modProperties)
+        private void ExtractProperties(IModuleStatus s, Dictionary<string, string> modProperties)
         {
             if (modProperties != null)
             {
-                if (!modProperties.TryGetValue("Product", out _productName))
+                if (!modProperties.TryGetValue(EM130Common.Constants.PropProductName, out _productName))
                 {
                     _productName = _defaultUnknownString;
                 }
 
-                if (!modProperties.TryGetValue("Description", out _description))
+                if (!modProperties.TryGetValue(EM130Common.Constants.PropDescriptionName, out _description))
                 {
                     _description = _defaultUnknownString;
                 }
 
-                if (!modProperties.TryGetValue("FirmwareVersion", out _firmwareVersion))
+                if (!modProperties.TryGetValue(EM130Common.Constants.PropFirmwareVersionName, out _firmwareVersion))
                 {
                     _firmwareVersion = _defaultUnknownString;
                 }
@@ -435,12 +430,12 @@ namespace EM130ContentProvider
                     }
                 }
 
-                if (!modProperties.TryGetValue("SerialNumber", out _moduleSerialNumber))
+                if (!modProperties.TryGetValue(EM130Common.Constants.PropSerialNumberName, out _moduleSerialNumber))
                 {
                     _moduleSerialNumber = _defaultUnknownString;
                 }
 
-                if (!modProperties.TryGetValue("MACAddress", out _moduleMacAddress))
+                if (!modProperties.TryGetValue(EM130Common.Constants.PropMacAddressName, out _moduleMacAddress))
                 {
                     _moduleMacAddress = _defaultUnknownString;
                 }
@@ -544,10 +539,10 @@ namespace EM130ContentProvider
             {
                 string updatePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                                                  "Brimeto",
-                                                 "EMPOWER",
-                                                 "Modules",
-                                                 "EM13X",
-                                                 "Firmware");
+                                                 EM130Common.Constants.EMPOWER,
+                                                 EM130Common.Constants.Modules,
+                                                 EM130Common.Constants.EM13X,
+                                                 EM130Common.Constants.Firmware);
 
                 if (Directory.Exists(updatePath) && Directory.GetDirectories(updatePath).Length != 0)
                 {
@@ -581,14 +576,14 @@ namespace EM130ContentProvider
 
                     Log.Instance.Info($"Update file is: {_updatefile}");
 
-                    object newVersion = _haLowModuleManager.GetBinaryFirmwareVersion(_updatefile, out var ex);
+                    string newVersion = _haLowModuleManager.GetBinaryFirmwareVersion(_updatefile, out var ex);
                     if (ex != null)
                     {
                         Log.Instance.Error(ex.Message, ex);
                     }
 
                     // Get update version and compare it with existing one.
-                    if (!Version.TryParse((string)newVersion, out var vNewAvailable))
+                    if (!Version.TryParse(newVersion, out var vNewAvailable))
                     {
                         Log.Instance.Error($"Couldn't parse version [{newVersion}]");
                         return false;
@@ -598,12 +593,12 @@ namespace EM130ContentProvider
                     // false.
                     if (vCurrent.CompareTo(vNewAvailable) < 0)
                     {
-                        Log.Instance.Info($"New module firmware available: [{vCurrent.ToString()}] -> [{vNewAvailable.ToString()}]");
-                        newFwVersion = (string)newVersion;
+                        Log.Instance.Info($"New module firmware available: [{vCurrent}] -> [{vNewAvailable}]");
+                        newFwVersion = newVersion;
                         return true;
                     }
 
-                    Log.Instance.Info($"No new firmware available. Current version is [{vCurrent.ToString()}], update file ({_updatefile}) found on the disc has version [{vNewAvailable.ToString()}]");
+                    Log.Instance.Info($"No new firmware available. Current version is [{vCurrent}], update file ({_updatefile}) found on the disc has version [{vNewAvailable}]");
 
                     return false;
                 }
@@ -671,13 +666,13 @@ namespace EM130ContentProvider
             }
             // Marks the 25 s wait as over. From now on, any successful module reply ends the wait
             // loop.
-            _genericLoopTimerRuning = false;
+            _getInfoTimerRunning = false;
         }
 
         /// <summary>
         /// Restarts the timer, so the 25 s always count from this call.
         /// </summary>
-        private void StarGetInfoTimer()
+        private void StartGetInfoTimer()
         {
             if (_getInfoTimer == null)
             {
@@ -690,7 +685,7 @@ namespace EM130ContentProvider
             }
 
             _getInfoTimer.Start();
-            _genericLoopTimerRuning = true;
+            _getInfoTimerRunning = true;
         }
 
         private void StopGetInfoTimer()
@@ -700,7 +695,7 @@ namespace EM130ContentProvider
                 _getInfoTimer.Stop();
             }
 
-            _genericLoopTimerRuning = false;
+            _getInfoTimerRunning = false;
         }
 
         private void DeleteDir(string directory)

@@ -40,19 +40,17 @@ namespace EM130ContentProvider
                 Directory.CreateDirectory(logPath);
             }
             _savePath = logPath;
-            _logFileName = _logFileBaseName + ".log";
+            _logFileName = _logFileBaseName + EM130Common.Constants.LogFileExtension;
         }
 
         public void Info<T>(string message) where T : class
         {
-            var type = typeof(T);
-
-            LogAppend(LogLevel.Info, type, $"{message}");
+            LogAppend(LogLevel.Info, typeof(T), message);
         }
 
         public void Info(string message)
         {
-            LogAppend(LogLevel.Info, $"{message}");
+            LogAppend(LogLevel.Info, message);
         }
 
         /// <summary>
@@ -62,46 +60,38 @@ namespace EM130ContentProvider
         [Conditional("DEBUG")]
         public void Debug<T>(string message) where T : class
         {
-            var type = typeof(T);
-
-            LogAppend(LogLevel.Debug, type, $"{message}");
+            LogAppend(LogLevel.Debug, typeof(T), message);
         }
 
         [Conditional("DEBUG")]
         public void Debug(string message)
         {
-            LogAppend(LogLevel.Debug, $"{message}");
+            LogAppend(LogLevel.Debug, message);
         }
 
         public void Warning<T>(string message) where T : class
         {
-            var type = typeof(T);
-
-            LogAppend(LogLevel.Warning, type, $"{message}");
+            LogAppend(LogLevel.Warning, typeof(T), message);
         }
 
         public void Warning(string message)
         {
-            LogAppend(LogLevel.Warning, $"{message}");
+            LogAppend(LogLevel.Warning, message);
         }
 
         public void Error<T>(string message) where T : class
         {
-            var type = typeof(T);
-
-            LogAppend(LogLevel.Error, type, $"{message}");
+            LogAppend(LogLevel.Error, typeof(T), message);
         }
 
         public void Error(string message)
         {
-            LogAppend(LogLevel.Error, $"{message}");
+            LogAppend(LogLevel.Error, message);
         }
 
         public void Error<T>(string message, Exception exception) where T : class
         {
-            var type = typeof(T);
-
-            LogAppend(LogLevel.Error, type, $"{message + Environment.NewLine}{exception}");
+            LogAppend(LogLevel.Error, typeof(T), $"{message + Environment.NewLine}{exception}");
         }
 
         public void Error(string message, Exception exception)

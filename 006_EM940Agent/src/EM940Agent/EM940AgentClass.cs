@@ -59,7 +59,7 @@ namespace EM940Agent
     const string PropResOneStateValue = "Active";
 
     const string NameOfLogFile = "EM940Agent-log.txt";
-    const string PathTofLogFile = @"%ProgramData%\Brimeto\EMPOWER\Modules\EM94X\Logs";
+    const string PathToLogFile = @"%ProgramData%\Brimeto\EMPOWER\Modules\EM94X\Logs";
     #region Registry paths
     const string ContentProviderIndicationsRegPath = @"SOFTWARE\Brimeto\EMPOWER\EM940\";
     const string SetVbusInSuspendRegKey = "SetVbusInSuspend_";
@@ -113,7 +113,7 @@ namespace EM940Agent
     #region -- Constructors  --
     public EM940AgentClass()
     {
-      Empower.Module.Logging.Logging.ConfigureLogging(PathTofLogFile, NameOfLogFile);
+      Empower.Module.Logging.Logging.ConfigureLogging(PathToLogFile, NameOfLogFile);
       Logger.Debug("EM940AgentClass constructor");
 
       // NOTE: DO NOT set the UICulture on the current thread, just use this init call
@@ -164,7 +164,7 @@ namespace EM940Agent
         CpiMonitor.RegChanged += new EventHandler(ContentProviderIndicationsMonitor_RegChanged);
         CpiMonitor.Start();
 
-        #region 3 - general setup
+        #region general setup
         // Sets token, VID, PID, serial number and bay; every step after this depends on them.
         bool ModuleActive = ProcessCommandLine(args);
 
@@ -176,7 +176,7 @@ namespace EM940Agent
 
         if (ModuleActive)
         {
-          #region 4 get the device name property
+          #region get the device name property
           IModuleStatus ModStatus;
 
           if (ModManAgent.GetModuleStatus(out ModStatus))
@@ -191,7 +191,7 @@ namespace EM940Agent
           }
           #endregion
 
-          #region 5 configure listeners
+          #region configure listeners
 
           ComNameChangeEvent = new AutoResetEvent(false);
           MikimotoVersAvailEvent = new AutoResetEvent(false);
@@ -223,7 +223,7 @@ namespace EM940Agent
 
           #endregion
 
-          #region 5 more configuration
+          #region more configuration
           // This next call enables airplane mode support and sets up the connection in
           // Windows Settings -> Mobile Hotspot and Connections.
           //
@@ -382,7 +382,7 @@ namespace EM940Agent
         hklmHive.Close();
       }
 
-      return (Value == 0) ? false : true;
+      return Value != 0;
     }
 
     /// <summary>
@@ -670,9 +670,9 @@ namespace EM940Agent
               { PropDescriptionName,  PropDescriptionValue  },
               { PropClassName,        PropClassValue        },
               { PropCapabilityName,   PropCapabilityValue   },
-              { PropResourcesName,    "1"                   },
+              { PropResourcesName,    PropResourcesValue    },
               { PropResOneName,       PropResOneNameValue   },
-              { PropResOneType,       "0"                   },
+              { PropResOneType,       PropResOneTypeValue   },
               { PropResOneUri,        MikimotoPortName      },
               { PropResOneState,      PropResOneStateValue  },
               { MikimotoPortNameLabel, MikimotoPortName      },
@@ -852,9 +852,8 @@ namespace EM940Agent
       // Scan all the text for the string we have to work with
       if (s.Contains(MikimotoMarkerString))
       {
-        string idString = s;
-        Logger.Info("Mikimoto Firmware Version: '" + idString + "'");
-        MikimotoFirmwareVersion = idString;
+        Logger.Info("Mikimoto Firmware Version: '" + s + "'");
+        MikimotoFirmwareVersion = s;
         FoundVersionString = true;
       }
       else
@@ -1008,10 +1007,10 @@ namespace EM940Agent
     {
       bool FoundVersion = false;
       // Rates are tried in order until one yields a version; only 115200 is listed.
-      int[] baudRate = { 115200 };
+      int[] baudRates = { 115200 };
       try
       {
-        foreach (int b in baudRate)
+        foreach (int b in baudRates)
         {
           Logger.Debug("Checking baud " + b.ToString());
           FoundVersion = ReadMikimotoVersionString(b);

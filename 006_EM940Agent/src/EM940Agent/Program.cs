@@ -6,17 +6,17 @@ namespace EM940Agent
 {
     class Program
     {
-        private static EM940AgentClass EM940Agent = null;
+        private static EM940AgentClass agent = null;
         static void Main(string[] args)
         {
             // Run blocks until the agent's monitor thread ends.
-            if (EM940Agent == null)
+            if (agent == null)
             {
-                EM940Agent = new EM940AgentClass();
+                agent = new EM940AgentClass();
             }
 
             // Kick off the real work
-            EM940Agent.Run(args);
+            agent.Run(args);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Empower.Module.Logging
 		/// <summary>
 		/// Adds the rolling log file appender once every logging repository is configured
 		/// </summary>
-		private static void OnConfigurationChanged(object c, EventArgs e)
+		private static void OnConfigurationChanged(object sender, EventArgs e)
 		{
 			// This runs on every configuration change. It does nothing until every repository
 			// reports that it is configured.
@@ -47,14 +47,13 @@ namespace Empower.Module.Logging
             ILoggerRepository[] repos = LogManager.GetAllRepositories();
             foreach (ILoggerRepository repo in repos)
             {
-                IAppender[] apps1 = repo.GetAppenders();
-                foreach (IAppender ap1 in apps1)
+                foreach (IAppender repoAppender in repo.GetAppenders())
                 {
-                    if ("LogFileAppender".Equals(ap1.Name, System.StringComparison.InvariantCulture))
+                    if ("LogFileAppender".Equals(repoAppender.Name, System.StringComparison.InvariantCulture))
                     {
                         // Any appender with this name must be a BufferingForwardingAppender, or
                         // the cast throws.
-                        BufferingForwardingAppender appender = (BufferingForwardingAppender)ap1;
+                        BufferingForwardingAppender appender = (BufferingForwardingAppender)repoAppender;
 
                         RollingFileAppender logfile = new RollingFileAppender();
                         logfile.File = Path.Combine(_logPath, _logFilename);
@@ -109,21 +108,20 @@ namespace Empower.Module.Logging
 
 			// The handlers are attached before ConfigureAndWatch so that the first load also adds
 			// the rolling file. Only repositories that exist now get a handler.
-			ILoggerRepository[] ls = LogManager.GetAllRepositories();
-			for (int i = 0; i < ls.Length; i++)
+			ILoggerRepository[] repositories = LogManager.GetAllRepositories();
+			for (int i = 0; i < repositories.Length; i++)
 			{
-				ls[i].ConfigurationChanged += new
+				repositories[i].ConfigurationChanged += new
 					LoggerRepositoryConfigurationChangedEventHandler(OnConfigurationChanged);
 			}
 
-			FileInfo loc;
 			// The config file sits next to this assembly. Unescaping turns sequences such as %20
 			// in the CodeBase URI back into characters.
-			loc = new FileInfo(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(
+			FileInfo configFile = new FileInfo(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(
 				new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).AbsolutePath)), "log4net.config"));
 
 			// Edits to the config file are watched and trigger OnConfigurationChanged again.
-			log4net.Config.XmlConfigurator.ConfigureAndWatch(loc);
+			log4net.Config.XmlConfigurator.ConfigureAndWatch(configFile);
 		}
 #endregion
 	}

@@ -8,15 +8,15 @@ using EM120Agent;
 
 class Program
 {
-    static EM120AgentClass iAgent;
+    static EM120AgentClass agent;
     static void Main(string[] args)
     {
-		if (iAgent == null)
+		if (agent == null)
 		{
-			iAgent=new EM120AgentClass();
+			agent=new EM120AgentClass();
 		}
 		// Blocks until the agent thread finishes.
-		iAgent.Run(args);
+		agent.Run(args);
     }
 }
 #pragma warning restore 0618

@@ -61,7 +61,7 @@ namespace EM120Agent
 		// Individual Empower Module (AgentAdapter) Variables
 		private AgentAdapter agentAdapter						= null;			
 
-		private int										_comPort				= 0;
+		private int										_agentToken				= 0;
 		private int										_modVID					= 0;
 		private int										_modPID					= 0;
 		private int										_baudRate				= 0;
@@ -80,7 +80,7 @@ namespace EM120Agent
 		/// Holds the serial port name read from the registry. It starts at the "unknown" text,
 		/// which the main loop treats as "no port yet".
 		/// </summary>
-		private string									_comPortRegKeyPath		= MODEMTYPE_UNKNOWN;
+		private string									_comPortName			= MODEMTYPE_UNKNOWN;
 		/// <summary>
 		/// Starts at the "unavailable" text. Case 0 of the main loop reads the version only while
 		/// it is empty or still this value.
@@ -96,7 +96,7 @@ namespace EM120Agent
 		/// The values sent by the last SetProperties call, kept so that unchanged properties are
 		/// not sent again.
 		/// </summary>
-		private string									_lastModTypeSet			= string.Empty; 
+		private string									_lastComPortSet			= string.Empty; 
 		private string									_lastFirmwareSet		= string.Empty;
 		/// <summary>
 		/// Filled by sp_DataReceived on the serial event thread and read by the version query after
@@ -210,7 +210,7 @@ namespace EM120Agent
 							// after the read is not missed.
 							_regKeyMonitor.Start();
 
-							// Need to read the _comport value which is under the function index 0x08 (set the _comPortRegKeyPath)...
+							// Need to read the _comport value which is under the function index 0x08 (set the _comPortName)...
 							updateComPortRegValue();							
 						}
 						
@@ -241,7 +241,7 @@ namespace EM120Agent
 									lock (_devMgmtMutex)
 									{		
 										// Validate that the com port value has been read from the registry...
-										if (!string.Equals(MODEMTYPE_UNKNOWN, _comPortRegKeyPath) && !String.IsNullOrWhiteSpace(_comPortRegKeyPath))
+										if (!string.Equals(MODEMTYPE_UNKNOWN, _comPortName) && !String.IsNullOrWhiteSpace(_comPortName))
 										{
 											if (string.IsNullOrWhiteSpace(_firmwareVersion) || string.Equals(_firmwareVersion, DESC_UNKNOWN)) // If this is our first time through or if we had an error on our first time through
 											{
@@ -482,7 +482,7 @@ namespace EM120Agent
 
 			// Handlers are attached before the claim so that events raised during or right after
 			// it are not lost.
-			agentAdapter = new AgentAdapter(_comPort);
+			agentAdapter = new AgentAdapter(_agentToken);
 			
 			agentAdapter.ModuleDetached += new EventHandler<EventArgs>(OnModuleDetached);
 			agentAdapter.PoweredOn      += new EventHandler<EventArgs>(PoweredOnAction);
@@ -528,7 +528,7 @@ namespace EM120Agent
 				{		
 					// Properties are sent only when the port name or the firmware differs from the
 					// last values sent.
-					if (!string.Equals(_lastModTypeSet, _comPortRegKeyPath) || !string.Equals(_lastFirmwareSet, _firmwareVersion))
+					if (!string.Equals(_lastComPortSet, _comPortName) || !string.Equals(_lastFirmwareSet, _firmwareVersion))
 					{
 						Dictionary<string, string> deviceProperties = new Dictionary<string, string>();
 											
@@ -536,28 +536,28 @@ namespace EM120Agent
 						
 						// Build the properties dictionary using ALL of these properties, whether or not the module has reported that
 						// data is available yet...
-						deviceProperties.Add(EM120Agent.EM120AgentClass.Product, EM120AgentClass.PROD);
-						deviceProperties.Add(EM120Agent.EM120AgentClass.Description, EM120AgentClass.DESC);						
-						deviceProperties.Add(EM120Agent.EM120AgentClass.Class, EM120AgentClass.CLASS);
-						deviceProperties.Add(EM120Agent.EM120AgentClass.Capability, EM120AgentClass.MANUFACTURER);
-						deviceProperties.Add(EM120Agent.EM120AgentClass.Resources, "1");
-						deviceProperties.Add(EM120Agent.EM120AgentClass.ResourceName, EM120AgentClass.MANUFACTURER);
-						deviceProperties.Add(EM120Agent.EM120AgentClass.ResourceType, "USB");
+						deviceProperties.Add(Product, PROD);
+						deviceProperties.Add(Description, DESC);						
+						deviceProperties.Add(Class, CLASS);
+						deviceProperties.Add(Capability, MANUFACTURER);
+						deviceProperties.Add(Resources, "1");
+						deviceProperties.Add(ResourceName, MANUFACTURER);
+						deviceProperties.Add(ResourceType, "USB");
 						// The port name read from the registry is sent both as the resource URI
 						// and as the Cirronet COM Port property.
-						deviceProperties.Add(EM120Agent.EM120AgentClass.ResourceURI, _comPortRegKeyPath);
+						deviceProperties.Add(ResourceURI, _comPortName);
 						
 						// The design is assuming that the state is active all the time.
-						deviceProperties.Add(EM120Agent.EM120AgentClass.ResourceState, EM120Agent.EM120AgentClass.STATE);
+						deviceProperties.Add(ResourceState, STATE);
 						
-						deviceProperties.Add(EM120Agent.EM120AgentClass.CirronetCOMPort, _comPortRegKeyPath);
-						deviceProperties.Add(EM120Agent.EM120AgentClass.FirmwareVersion, _firmwareVersion);		
+						deviceProperties.Add(CirronetCOMPort, _comPortName);
+						deviceProperties.Add(FirmwareVersion, _firmwareVersion);		
 						#endregion
 				
 						agentAdapter.SetProperties(deviceProperties);		
 						// The snapshot is taken once SetProperties has succeeded, so values it
 						// failed to send are sent again on the next export.
-						_lastModTypeSet  = _comPortRegKeyPath;
+						_lastComPortSet  = _comPortName;
 						_lastFirmwareSet = _firmwareVersion;
 					}
 				}
@@ -654,22 +654,20 @@ namespace EM120Agent
 			OptionSet p = new OptionSet() 
 			{
 				// Connection and Binding for the listening port
-				{"n|port=", "Cirronet Com Port reported in the module comment.", new Action<int>(SetComPort)},
+				{"n|port=", "Cirronet Com Port reported in the module comment.", new Action<int>(SetAgentToken)},
 				{"p|productid=", "", SetProductId},
 				{"v|vendorid=", "", SetVendorId},
 				{"t|type=", "", SetType},
 				{"s|sn=", "", SetSN},
 				{"c|class=", "", SetClass},
-				{"m|comment=", "", SetCommment},
+				{"m|comment=", "", SetComment},
 				{"b|baud=", "", new Action<int>(SetBaudrate)},
 			};	
 
-			string[] cmdLineParams = args;
-			
 			try
 			{
 				// Parse command line parameters...
-				p.Parse(cmdLineParams);
+				p.Parse(args);
 			}
 
 			catch (OptionException e) 
@@ -680,7 +678,7 @@ namespace EM120Agent
 			
 			log.Info("ParseCmdLine() -- Printout of Command Line Arguments");
 			// The port is logged in hex, so port 10 appears as "000A".
-			log.Info("comPort: " + _comPort.ToString("X4"));
+			log.Info("comPort: " + _agentToken.ToString("X4"));
 			log.Info("productId: 0x" + _modPID.ToString("X4"));
 			log.Info("vendorId: 0x" + _modVID.ToString("X4"));
 			log.Info("type: " + _modType);
@@ -728,9 +726,9 @@ namespace EM120Agent
 				// An empty or missing value keeps the previous port name.
 				if (!String.IsNullOrWhiteSpace(fetchedCOMPort))
 				{
-					if (String.Compare(_comPortRegKeyPath, fetchedCOMPort) != 0)
+					if (String.Compare(_comPortName, fetchedCOMPort) != 0)
 					{
-						_comPortRegKeyPath = fetchedCOMPort;
+						_comPortName = fetchedCOMPort;
 						// Signals a version read and an export only when the name has actually
 						// changed.
 						autoEvents_VerifyRadio.Set();							
@@ -804,7 +802,7 @@ namespace EM120Agent
                     // Cleared before each attempt so that bytes from an earlier baud rate are not
                     // parsed.
                     _rcvdVersion = string.Empty;
-                    s = SetupPort(_comPortRegKeyPath, baudRate);
+                    s = SetupPort(_comPortName, baudRate);
                     if (s != null && s.IsOpen)
                     {
                         log.DebugFormat("ReadCirronetVersionString() -- ReadCirronetVersionString() -- successfully opened cirronet port attempt: {0}.", i);
@@ -861,10 +859,10 @@ namespace EM120Agent
 
 		public void ReadCirronetVersion()
 		{
-			bool _processComplete = false; 
+			bool versionFound = false; 
 
         	// The rates are tried in this order, and the first one that yields a version wins.
-        	int[] puiBaudRatesMatrixValues =
+        	int[] baudRates =
             {
 				9600,
 				115200,
@@ -880,13 +878,13 @@ namespace EM120Agent
 
 			try
 			{
-				foreach(int testBaudRate in puiBaudRatesMatrixValues)
+				foreach(int testBaudRate in baudRates)
 				{
 					log.Debug("ReadCirronetVersion() -- Testing running baud rate: " + testBaudRate);
 					
-					_processComplete = ReadCirronetVersionString(testBaudRate);
+					versionFound = ReadCirronetVersionString(testBaudRate);
 									
-					if(_processComplete)
+					if(versionFound)
 					{
 						// we got a response
 						break;
@@ -900,7 +898,7 @@ namespace EM120Agent
 				
 			// Properties are re-exported only after a successful read. On failure,
 			// _firmwareVersion stays as it was.
-			if(_processComplete)
+			if(versionFound)
 			{
 				// Trigger the ExportProperties Thread to update the module data
 				try
@@ -972,10 +970,8 @@ namespace EM120Agent
 						byte[] buffer = new byte[size];
 						sp.Read(buffer, 0, size);
 
-						string rcvdVersion = System.Text.Encoding.ASCII.GetString(buffer);
-
 						// Appends each chunk, because one reply can arrive across several events.
-						_rcvdVersion += rcvdVersion;
+						_rcvdVersion += System.Text.Encoding.ASCII.GetString(buffer);
 					}
                     break;
             }
@@ -1004,9 +1000,9 @@ namespace EM120Agent
 //-----------------------------------------------------		
 // 'option parameter' set functions
 //-----------------------------------------------------
-		private void SetComPort(int v)
+		private void SetAgentToken(int v)
 		{			
-			_comPort = v;
+			_agentToken = v;
 		}
 		
 		private void SetVendorId(string v)
@@ -1035,7 +1031,7 @@ namespace EM120Agent
 			_modClass = v;
 		}
 		
-		private void SetCommment(string v)
+		private void SetComment(string v)
 		{
 			_comment = v;
 		}

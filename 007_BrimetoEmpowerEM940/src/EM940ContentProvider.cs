@@ -41,7 +41,7 @@ namespace Brimeto.Empower.EM940
       /// Both value names get the bay index appended, e.g. "SetVbusInSuspend_0".
       /// </summary>
       private const string SetVbusInSuspendRegKey = @"SetVbusInSuspend_";
-      private const string UpdateFirmwareVersionRegKey = "UpdatedFirmwareVersion_";
+      private const string UpdatedFirmwareVersionRegKey = "UpdatedFirmwareVersion_";
 
       private ModuleManager _moduleManager;
       /// <summary>
@@ -58,8 +58,8 @@ namespace Brimeto.Empower.EM940
       private System.Drawing.Image _productImage = new System.Drawing.Bitmap(Properties.Resources.Logo);
       private IList<DefaultShortcut> _defaultShortcuts = new List<DefaultShortcut>();
 
-      private const int _moduleVendorID = 2462;
-      private const int _moduleProductID = 1803;
+      private const int _moduleVendorID = 0x099E;
+      private const int _moduleProductID = 0x070B;
 
       private ModuleStatus.DetailedState _detailedState;
 
@@ -188,7 +188,7 @@ namespace Brimeto.Empower.EM940
          ModuleFirmwareUpdateCheckFailed?.Invoke();
       }
 
-      public void StartModuleFirmwareDownload(string vi)
+      public void StartModuleFirmwareDownload(string version)
       {
          ModuleFirmwareDownloadFailed?.Invoke();
       }
@@ -221,7 +221,7 @@ namespace Brimeto.Empower.EM940
 
          return radioModel;
       }
-      public void StartModuleFirmwareInstall(string vi)
+      public void StartModuleFirmwareInstall(string version)
       {
          // Enable Vbus-in-suspend when the EM940 content provider sends back a start notification of firmware update
          SetVbusSuspendSetting(true);
@@ -296,8 +296,7 @@ namespace Brimeto.Empower.EM940
 
             IModuleStatus s = _moduleManager.GetModuleStatus(_moduleBayIndex);
             Dictionary<string, string> dict = _moduleManager.GetProperties(_moduleBayIndex);
-            EM940Properties EM940Props = new EM940Properties();
-            ExtractProperties(s, dict, out EM940Props);
+            ExtractProperties(s, dict, out EM940Properties EM940Props);
             SrlDotNet.SrlDefines.RadioModelMikimoto radioModel = GetRadioModelFromSerial(EM940Props._moduleSerialNumber);
             // Only the two known models override the description. NONE keeps the value taken from
             // the properties.
@@ -381,8 +380,7 @@ namespace Brimeto.Empower.EM940
 
             IModuleStatus s = _moduleManager.GetModuleStatus(_moduleBayIndex);
             Dictionary<string, string> dict = _moduleManager.GetProperties(_moduleBayIndex);
-            EM940Properties EM940Props = new EM940Properties();
-            ExtractProperties(s, dict, out EM940Props);
+            ExtractProperties(s, dict, out EM940Properties EM940Props);
             SrlDotNet.SrlDefines.RadioModelMikimoto radioModel = GetRadioModelFromSerial(EM940Props._moduleSerialNumber);
             switch (radioModel)
             {
@@ -469,7 +467,7 @@ namespace Brimeto.Empower.EM940
 
       void PublishCustomData()
       {
-         string listComPorts = (string.Format(EM940AppRes.Strings.SiteRadioPortValue, _EM940Properties._MikimotoComPort));
+         string listComPorts = string.Format(EM940AppRes.Strings.SiteRadioPortValue, _EM940Properties._MikimotoComPort);
          List<CustomData> cd = new List<CustomData>()
          {
             new CustomData(CustomData.CustomDataType.Info, EM940AppRes.Strings.Description, _EM940Properties._description),
@@ -533,7 +531,7 @@ namespace Brimeto.Empower.EM940
           }
           catch (Exception ex)
           {
-              Log.Instance.Debug("SetVbusInSuspend Reg Key is not available: " + ex?.ToString());
+              Log.Instance.Debug("SetVbusInSuspend Reg Key is not available: " + ex.ToString());
           }
 
           // Close HKEY_LOCAL_MACHINE subKey
@@ -560,14 +558,14 @@ namespace Brimeto.Empower.EM940
             contProvKey = localMachineSubKey.OpenSubKey(ContentProviderIndicationsRegPath, true);
             if (contProvKey != null)
             {
-               contProvKey.SetValue(UpdateFirmwareVersionRegKey + _moduleBayIndex.ToString(), version);
+               contProvKey.SetValue(UpdatedFirmwareVersionRegKey + _moduleBayIndex.ToString(), version);
                contProvKey.Close();
                bRetVal = true;
             }
          }
          catch (Exception ex)
          {
-            Log.Instance.Debug("SetFirmwareUpdateVersion Reg Key is not available: " + ex?.ToString());
+            Log.Instance.Debug("SetFirmwareUpdateVersion Reg Key is not available: " + ex.ToString());
          }
 
          // Close HKEY_LOCAL_MACHINE subKey

@@ -40,7 +40,7 @@ namespace Brimeto.Empower.EM940
 
       public void Info(string message)
       {
-         this.LogAppend(LogLevel.Info, string.Format("{0}", message));
+         this.LogAppend(LogLevel.Info, message);
       }
 
       public void Debug(string message)
@@ -49,12 +49,12 @@ namespace Brimeto.Empower.EM940
 
       public void Warning(string message)
       {
-         this.LogAppend(LogLevel.Warning, string.Format("{0}", message));
+         this.LogAppend(LogLevel.Warning, message);
       }
 
       public void Error(string message)
       {
-         this.LogAppend(LogLevel.Error, string.Format("{0}", message));
+         this.LogAppend(LogLevel.Error, message);
       }
 
       public void Error(string message, Exception exception)

@@ -87,8 +87,8 @@ namespace ActionManager.Win10ActionProvider.Sensors
                             // Expects the enum name as a string, matched case-insensitively. A
                             // name missing from the enum, or a value that is not a string, ends up
                             // as WrongParameter.
-                            var reading = (Windows.Graphics.Display.DisplayOrientations)Enum.Parse(typeof(Windows.Graphics.Display.DisplayOrientations), (string)value, true);
-                            _sensor.ReadingTransform = reading;
+                            var transform = (Windows.Graphics.Display.DisplayOrientations)Enum.Parse(typeof(Windows.Graphics.Display.DisplayOrientations), (string)value, true);
+                            _sensor.ReadingTransform = transform;
                             break;
                         }
                     case ReadWriteSensorProperty.ReportInterval:

@@ -12,7 +12,7 @@ namespace ActionManager.Win10ActionProvider.Sensors
     /// <summary>
     /// windows api wrapper of GRAVITY sensor
     /// </summary>
-    class Win10Gravity : ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors.Win10Accelerometer
+    class Win10Gravity : Win10Accelerometer
     {
         private const SensorType SENSOR_TYPE = SensorType.Gravity;
         private WinRTActionProvider.Abstract.NewSensorDataReceived _dataReceived;

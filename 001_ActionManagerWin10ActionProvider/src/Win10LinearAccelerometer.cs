@@ -11,7 +11,7 @@ namespace ActionManager.Win10ActionProvider.Sensors
     /// <summary>
     /// windows api wrapper of LINEAR_ACCELEROMETER sensor
     /// </summary>
-    class Win10LinearAccelerometer : ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors.Win10Accelerometer
+    class Win10LinearAccelerometer : Win10Accelerometer
     {
         private const SensorType SENSOR_TYPE = SensorType.LinearAccelerometer;
         private WinRTActionProvider.Abstract.NewSensorDataReceived _dataReceived;

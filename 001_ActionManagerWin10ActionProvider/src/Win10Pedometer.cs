@@ -135,13 +135,13 @@ namespace ActionManager.Win10ActionProvider.Sensors
             }
 
             // Taken once, so every record in the aggregate shares the same system time.
-            var systemTimeSTamp = SensorViewerCommonUtils.GetHighPrecisionLocalTime();
+            var systemTimeStamp = SensorViewerCommonUtils.GetHighPrecisionLocalTime();
             // Select is deferred. Records are built when the sequence is enumerated, but the
             // shared timestamp is already fixed.
             var aggregatedReadings =
                 readings.Select(
                     keyValuePair =>
-                        GetSensorRecord(keyValuePair.Value, systemTimeSTamp));
+                        GetSensorRecord(keyValuePair.Value, systemTimeStamp));
             return new AggregateSensorRecord(aggregatedReadings);
         }
 

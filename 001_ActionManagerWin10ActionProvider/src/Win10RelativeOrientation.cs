@@ -10,7 +10,7 @@ namespace ActionManager.Win10ActionProvider.Sensors
     /// <summary>
     /// windows api wrapper of the orientation sensor for RELATIVE readings
     /// </summary>
-    class Win10RelativeOrientation : ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors.Win10OrientationSensor
+    class Win10RelativeOrientation : Win10OrientationSensor
     {
         private const SensorType SENSOR_TYPE = SensorType.RelativeOrientationSensor;
 

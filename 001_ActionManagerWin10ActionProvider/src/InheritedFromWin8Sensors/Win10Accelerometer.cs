@@ -102,7 +102,7 @@ namespace ActionManager.Win10ActionProvider.Sensors.InheritedFromWin8Sensors
 			switch (property)
 			{
 				case ReadWriteSensorProperty.Transform:
-					return _sensor.ReadingTransform.ToString(); //serializara enum to string
+					return _sensor.ReadingTransform.ToString(); //serialization of enum
 				case ReadWriteSensorProperty.ReportInterval:
 					{
 						return _sensor.ReportInterval;

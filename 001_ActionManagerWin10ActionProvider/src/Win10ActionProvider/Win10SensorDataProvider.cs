@@ -17,8 +17,6 @@ using Windows.Foundation;
 using Windows.Graphics.Display;
 using Windows.Devices.Sensors;
 using ISHAutomation.CommonResources.ActionManager.ActionProvider.Sensors;
-using RelativeOrientationSensor =
-    ActionManager.Win10ActionProvider.Sensors.Win10RelativeOrientation;
 
 namespace Win10ActionProvider
 {
@@ -60,7 +58,7 @@ namespace Win10ActionProvider
             {
                 tasksList.Add(InitializeSensor(new Win10LinearAccelerometer(), newSensorEvent));
                 tasksList.Add(InitializeSensor(new Win10Gravity(), newSensorEvent));
-                tasksList.Add(InitializeSensor(new RelativeOrientationSensor(), newSensorEvent));
+                tasksList.Add(InitializeSensor(new Win10RelativeOrientation(), newSensorEvent));
                 tasksList.Add(InitializeSensor(new Win10GeomagneticOrientation(), newSensorEvent));
             }
 

@@ -41,8 +41,8 @@ namespace EM120Agent
 
 		private const string PROD								= "EM120";
         private static string DESC = EM120AppRes.Strings.PropDescriptionValue;
-		private static string DESC_UNKNOWN						= EM120AppRes.Strings.DefaultUnavailableValue;
-		private static string MODEMTYPE_UNKNOWN					= EM120AppRes.Strings.DefaultUnknownValue;
+		private static string FIRMWARE_UNAVAILABLE				= EM120AppRes.Strings.DefaultUnavailableValue;
+		private static string COMPORT_UNKNOWN					= EM120AppRes.Strings.DefaultUnknownValue;
 
 		private const string CLASS								= "Radio";
 		private const string MANUFACTURER						= "Cirronet";
@@ -80,12 +80,12 @@ namespace EM120Agent
 		/// Holds the serial port name read from the registry. It starts at the "unknown" text,
 		/// which the main loop treats as "no port yet".
 		/// </summary>
-		private string									_comPortName			= MODEMTYPE_UNKNOWN;
+		private string									_comPortName			= COMPORT_UNKNOWN;
 		/// <summary>
 		/// Starts at the "unavailable" text. Case 0 of the main loop reads the version only while
 		/// it is empty or still this value.
 		/// </summary>
-		private string									_firmwareVersion		= DESC_UNKNOWN;
+		private string									_firmwareVersion		= FIRMWARE_UNAVAILABLE;
 		/// <summary>
 		/// Guards the port name, the firmware version and the last exported values across the main
 		/// loop, the thread-pool work items and the registry monitor thread.
@@ -241,9 +241,9 @@ namespace EM120Agent
 									lock (_devMgmtMutex)
 									{		
 										// Validate that the com port value has been read from the registry...
-										if (!string.Equals(MODEMTYPE_UNKNOWN, _comPortName) && !String.IsNullOrWhiteSpace(_comPortName))
+										if (!string.Equals(COMPORT_UNKNOWN, _comPortName) && !String.IsNullOrWhiteSpace(_comPortName))
 										{
-											if (string.IsNullOrWhiteSpace(_firmwareVersion) || string.Equals(_firmwareVersion, DESC_UNKNOWN)) // If this is our first time through or if we had an error on our first time through
+											if (string.IsNullOrWhiteSpace(_firmwareVersion) || string.Equals(_firmwareVersion, FIRMWARE_UNAVAILABLE)) // If this is our first time through or if we had an error on our first time through
 											{
 												log.Debug("calling ReadCirronetVersion");
 												ThreadPool.QueueUserWorkItem(ReadCirronetVersionAsyncStub);

@@ -122,7 +122,9 @@ namespace Tests
                 using (var hub = new HubRun("EM130ContentProvider", Type, 4))
                 {
                     hub.Printed.WaitFor("NewModuleFirmwareAvailable");
-                    hub.Hub.Command("install 1.2.4.0");
+                    // On its own thread: a flash that ends before the provider's await runs the rest of the
+                    // install inline on the calling thread, and the 500 ms window would pass before the wait.
+                    System.Threading.ThreadPool.QueueUserWorkItem(_ => hub.Hub.Command("install 1.2.4.0"));
                     Assert.True(Wait.Until(() => setup.Bays.Value("records", "NotifyUserEnable") == "False"));
                     File.Delete(setup.Device.DeviceFile);
                     Assert.NotNull(hub.Printed.WaitFor("ModuleFirmwareInstallFailed", 40000));

@@ -173,8 +173,8 @@ namespace EM120Agent
         public void StartAndMonitorThread(string[] args)
 		{
 			log.Debug("StartAndMonitorThread() -- starting Agent...");
-			RegistryMonitor _regKeyMonitor = null;
-			WaitHandle[] _events = null;
+			RegistryMonitor regKeyMonitor = null;
+			WaitHandle[] events = null;
 
 			bool loopBreak = true;
 			
@@ -195,7 +195,7 @@ namespace EM120Agent
 						
 						// The order fixes the indexes used in the switch below. When several
 						// events are set, WaitAny returns the lowest index, so VerifyRadio wins.
-						_events = new WaitHandle[] { autoEvents_VerifyRadio, autoEvents_ExportProps, autoEvents_Shutdown };
+						events = new WaitHandle[] { autoEvents_VerifyRadio, autoEvents_ExportProps, autoEvents_Shutdown };
 
 						// The "08" key is tried first, then "09". The result is empty when neither
 						// exists, and then no monitor is started.
@@ -204,11 +204,11 @@ namespace EM120Agent
 						// Create ONLY one Registry Key Monitor (shouldn't be anymore than that needed to monitor)...								
 						if (!String.IsNullOrWhiteSpace(_regKeyPath))
 						{
-							_regKeyMonitor = new RegistryMonitor(RegistryHive.LocalMachine, _regKeyPath);
-							_regKeyMonitor.RegChanged += new EventHandler(OnRegChanged);
+							regKeyMonitor = new RegistryMonitor(RegistryHive.LocalMachine, _regKeyPath);
+							regKeyMonitor.RegChanged += new EventHandler(OnRegChanged);
 							// The monitor starts before the first read, so a change made just
 							// after the read is not missed.
-							_regKeyMonitor.Start();
+							regKeyMonitor.Start();
 
 							// Need to read the _comport value which is under the function index 0x08 (set the _comPortName)...
 							updateComPortRegValue();							
@@ -227,7 +227,7 @@ namespace EM120Agent
 						while (!loopBreak)
 						{
 						  // Pickup the different events to signal a value change or a shutdown...
-						  int eventNumber = WaitHandle.WaitAny(_events);
+						  int eventNumber = WaitHandle.WaitAny(events);
 						  log.Debug("eventHandlerCount " + eventNumber.ToString());
 						  switch (eventNumber)
 						  {
@@ -288,12 +288,12 @@ namespace EM120Agent
 			finally 
 			{
 				// the following will release the module
-				if (_regKeyMonitor != null)
+				if (regKeyMonitor != null)
 				{
 					// The monitor is stopped before the events are disposed, because its handler
 					// sets one of them.
-					_regKeyMonitor.Stop();
-					_regKeyMonitor.Dispose();
+					regKeyMonitor.Stop();
+					regKeyMonitor.Dispose();
 				}
 				if (autoEvents_Shutdown != null)
 					autoEvents_Shutdown.Dispose();
